@@ -53,7 +53,7 @@ namespace Telvovio.Support.Mail
         #endregion
 
         #region ***   private and protected   ***
-        protected void JournalError(Exception ex, int vysledek_ext)
+        protected void JournalError(Exception ex, int vysledek_ext = 0)
         {
             Logger.Error(ex, $"Chyba při odesílání mailu - vysledek_ext={vysledek_ext}");
             // The null-conditional call keeps sending usable when journaling could not be set up

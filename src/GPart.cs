@@ -491,10 +491,10 @@ namespace Telvovio.Support.Mail
 
                 string Ctype = this.moPartHeaders.ContentString;
 
-                // Unknown and multipart related or alternative parts keep their body undecoded
-                // with only trailing bytes trimmed, so nested multipart content stays intact for
-                // later parsing.
-                if ((moPartHeaders.ContentType == GCommon.ContentTypeEnum.unknown) || (moPartHeaders.ContentType == GCommon.ContentTypeEnum.multipart_related) || (moPartHeaders.ContentType == GCommon.ContentTypeEnum.multipart_alternative))
+                // Multipart related or alternative parts keep their body undecoded with only
+                // trailing bytes trimmed, so nested multipart content stays intact for later
+                // parsing.
+                if ((moPartHeaders.ContentType == GCommon.ContentTypeEnum.multipart_related) || (moPartHeaders.ContentType == GCommon.ContentTypeEnum.multipart_alternative))
                 {
                     moData = GArrays.RTrim(Data);
                     return;

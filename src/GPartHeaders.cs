@@ -188,7 +188,7 @@ namespace Telvovio.Support.Mail
         /// </summary>
         /// <param name="addboundary">Generate boundary too?</param>
         /// <returns>Content-Type</returns>
-        public string GenerateContentTypeString(bool addboundary)
+        public string GenerateContentTypeString(bool addboundary = true)
         {
             string retVal = "";
 
@@ -311,7 +311,7 @@ namespace Telvovio.Support.Mail
         /// <param name="StartEOL">Is EOL on start?</param>
         /// <param name="StopEOL">Is EOL on end?</param>
         /// <returns>Boundary text</returns>
-        public string BoundaryBegin(bool StartEOL, bool StopEOL)
+        public string BoundaryBegin(bool StartEOL, bool StopEOL = true)
         {
             // Quotes are stripped here in case a decoded boundary kept them; BoundaryEnd does no
             // such trimming.
@@ -335,7 +335,7 @@ namespace Telvovio.Support.Mail
         /// <param name="StartEOL">Is EOL on start?</param>
         /// <param name="StopEOL">Is EOL on end?</param>
         /// <returns>Boundary text</returns>
-        public string BoundaryEnd(bool StartEOL, bool StopEOL)
+        public string BoundaryEnd(bool StartEOL = false, bool StopEOL = true)
         {
             // This uses the stored value as it is, with no trim, so quotes or spaces left in it go
             // into the end marker.

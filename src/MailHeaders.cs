@@ -174,7 +174,7 @@ namespace Telvovio.Support.Mail
                     }
                     else if (hdrname2 == "SUBJECT".Trim().ToUpper())
                     {
-                        msSubject = GCommon.DecodeString(hdrvalue, bAppPart: true, noException: noException);
+                        msSubject = GCommon.DecodeString(hdrvalue, replaceQPlinetospace: true, noException: noException);
                     }
                     else if (hdrname2 == "DATE".Trim().ToUpper())
                     {
