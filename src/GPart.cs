@@ -559,7 +559,7 @@ namespace Telvovio.Support.Mail
             }
             else
             {
-                this.moData = GArrays.RTrim(Data);
+                this.moData = GArrays.RTrim(aInputData);
             }
         }
 

@@ -240,7 +240,7 @@ namespace Telvovio.Support.Mail
                     {
                         body = body + "\r\n\r\n";
                     }
-                    body = body + prt.SourceString;
+                    body = body + prt.StringData;
                 }
             }
             return retval;
