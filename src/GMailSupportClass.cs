@@ -1,11 +1,25 @@
 using System;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 
 namespace Telvovio.Support.Mail
 {
     public static class GMailSupportClass
     {
-        public static EndPoint CreateEndPoint(string host, int port) => throw new NotImplementedException("issue 4");
+        /// <summary>
+        /// The IPv4 end point that the mail sockets connect to: the host given as an address, or the
+        /// first IPv4 address that its name resolves to.
+        /// </summary>
+        public static EndPoint CreateEndPoint(string host, int port)
+        {
+            if (!IPAddress.TryParse(host, out IPAddress address))
+            {
+                address = Dns.GetHostAddresses(host).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
+                    ?? throw new SocketException((int)SocketError.HostNotFound);
+            }
+            return new IPEndPoint(address, port);
+        }
 
         public static string PrepareProfile(string profile) => throw new NotImplementedException("issue 7");
     }

@@ -56,6 +56,7 @@ namespace Telvovio.Support.Mail
             GPOP3Item messageItem = moPOP3Support.GetPop3Message(index, true);
 
             GMimeDecoder res = new GMimeDecoder(messageItem.ContentData);
+            res.UIDL = messageItem.Uidl;
 
             if (releaseData)
             {

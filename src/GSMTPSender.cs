@@ -486,7 +486,8 @@ namespace Telvovio.Support.Mail
         throw new GException(24200013, 24200013, new object[] { mnReturnNum });
       }
 
-      SendString(mailData + "\r\n." + "\r\n", false);
+      // Dot-stuffing: a data line that starts with "." is sent with one more.
+      SendString(mailData.Replace("\r\n.", "\r\n..") + "\r\n." + "\r\n", false);
       nResult = ReadReplay(true);
       if ((nResult.Code != 250))
       {
