@@ -16,6 +16,9 @@ foreach (var p in a.Where(p => p.Key.StartsWith("sys.")))
     systemConfiguration.SetSystemParameter(p.Key.Substring(4), p.Value);
 GComponentCatalog.Register<IGSystemConfiguration>(systemConfiguration);
 GComponentCatalog.Register<IGExternalLogicJournalWriter>(new GJournalStandIn());
+var signIn = new GOAuthStandIn();
+GComponentCatalog.Register<IGOAuthRuntime>(signIn);
+GComponentCatalog.Register<IGOAuthTokenProviderFactory>(signIn);
 var session = new GStandaloneSessionInfo();
 
 if (a.ContainsKey("to"))

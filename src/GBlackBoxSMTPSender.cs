@@ -242,7 +242,9 @@ namespace Telvovio.Support.Mail
         {
             if (config.ServiceProvider == OAuthServiceProvider.Microsoft)
             {
-                return new Tuple<string, int>("smtp.office365.com", 587);
+                // The host and port are system parameters that default to Microsoft's server.
+                return new Tuple<string, int>(SystemConfiguration.GetSystemParameter("gin_gms_xoauth_smtp_server", "smtp.office365.com"),
+                    int.Parse(SystemConfiguration.GetSystemParameter("gin_gms_xoauth_smtp_port", "587")));
             }
 
             throw new NotImplementedException(String.Format("XOAuth mail for: {0} is not implemented", config.ServiceProvider));

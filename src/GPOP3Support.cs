@@ -586,9 +586,11 @@ public class GPOP3Support : GAbstractReceiver
 			var profile = OAuthRuntime.LoadProfile(this.IxpOap);
 			if (profile.ServiceProvider == OAuthServiceProvider.Microsoft)
 			{
-				// For the Microsoft provider this host and port 995 are fixed, and the configured
-				// server and port are ignored.
-				return new Tuple<string, int>("outlook.office365.com", 995);
+				// For the Microsoft provider the host and port are system parameters that default to
+				// Microsoft's server; the configured server and port are ignored.
+				var config = GComponentCatalog.Mediate<IGSystemConfiguration>(false);
+				return new Tuple<string, int>(config?.GetSystemParameter("gin_gms_xoauth_pop3_server", null) ?? "outlook.office365.com",
+					int.Parse(config?.GetSystemParameter("gin_gms_xoauth_pop3_port", null) ?? "995"));
 			}
 			throw new NotImplementedException($"XOAuth pop-mail for: {profile.ServiceProvider} is not implemented");
 		}

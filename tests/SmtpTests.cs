@@ -59,7 +59,7 @@ namespace Telvovio.Support.Mail.Tests
             var mail = Assert.Single(server.Mails);
             Assert.Equal("<adam@example.cz>", mail.From);
             Assert.Equal(new[] { "<beta@example.cz>", "<cyril@example.cz>", "<dana@example.cz>" }, mail.Recipients);
-            Assert.Equal(mime.GenerateContent(true), mail.Data);
+            Assert.Equal(mime.GenerateContent(true) + "\r\n", mail.Data);
         }
 
         [Fact]
@@ -84,7 +84,7 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Equal(3, server.Mails[0].Recipients.Count);
             Assert.Equal(new[] { "<eva@example.cz>" }, server.Mails[1].Recipients);
             Assert.Equal(new[] { "filip@example.cz" }, server.Mails[2].Recipients);
-            Assert.Equal("Subject: raw\r\n\r\nraw text", server.Mails[3].Data);
+            Assert.Equal("Subject: raw\r\n\r\nraw text\r\n", server.Mails[3].Data);
         }
 
         [Fact]
@@ -182,7 +182,7 @@ namespace Telvovio.Support.Mail.Tests
 
             sender.SendMimeMail("Subject: dots\r\n\r\n.\r\n..two\r\nend");
 
-            Assert.Equal("Subject: dots\r\n\r\n.\r\n..two\r\nend", Assert.Single(server.Mails).Data);
+            Assert.Equal("Subject: dots\r\n\r\n.\r\n..two\r\nend\r\n", Assert.Single(server.Mails).Data);
         }
     }
 }

@@ -33,3 +33,55 @@ namespace Telvovio.General
         }
     }
 }
+
+namespace Telvovio.General
+{
+    /// <summary>
+    /// Stand-in of the sign-in service (OAuth): every profile is a Microsoft profile; a token is
+    /// issued for a profile and kept until it is invalidated, after which the next negotiation
+    /// issues a new one.
+    /// </summary>
+    public sealed class GOAuthStandIn : IGOAuthRuntime, IGOAuthTokenProviderFactory, IGOAuthTokenStorage
+    {
+        private readonly ConcurrentDictionary<string, string> tokens = new ConcurrentDictionary<string, string>();
+        private int issued;
+
+        private sealed class Profile : IGOAuthProfile
+        {
+            public OAuthServiceProvider ServiceProvider => OAuthServiceProvider.Microsoft;
+        }
+
+        private sealed class Provider : IGOAuthTokenProvider
+        {
+            private readonly GOAuthStandIn service;
+            private readonly string profile;
+
+            public Provider(GOAuthStandIn service, string profile)
+            {
+                this.service = service;
+                this.profile = profile;
+            }
+
+            public OAuthTokenSecret NegotiateAccessToken() => new OAuthTokenSecret(service.Token(profile));
+        }
+
+        /// <summary>The token of the profile, issued now when it has none.</summary>
+        public string Token(string profile) =>
+            tokens.GetOrAdd(profile ?? "", p => p + "-token-" + System.Threading.Interlocked.Increment(ref issued));
+
+        public IGOAuthProfile LoadProfile(GString profile) => new Profile();
+
+        public IGOAuthTokenStorage TokenStorage => this;
+
+        public IGOAuthTokenProvider CreateByProfile(OAuthService service, GString profile) => new Provider(this, (string)profile);
+
+        public void InvalidateToken(OAuthTokenSecret token)
+        {
+            foreach (var entry in tokens)
+            {
+                if (entry.Value == token.Secret)
+                    tokens.TryRemove(entry.Key, out _);
+            }
+        }
+    }
+}

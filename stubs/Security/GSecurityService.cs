@@ -18,7 +18,8 @@ namespace Telvovio.Security.Service
             Sha512 = 4
         }
 
-        public static void SbbInitialiseForMail() => throw new NotImplementedException("issue 5");
+        /// <summary>Initialises SecureBlackbox; SMTP clients are refused before this.</summary>
+        public static void SbbInitialiseForMail() => SBSMTPClient.TElSMTPClient.Initialised = true;
     }
 
     public sealed class GCertificate

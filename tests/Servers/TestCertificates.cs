@@ -20,14 +20,20 @@ namespace Telvovio.Support.Mail.Tests
         /// <summary>A server certificate for localhost and 127.0.0.1.</summary>
         public static X509Certificate2 Server => LazyServer.Value;
 
-        private static X509Certificate2 CreateTrustedAuthority()
+        /// <summary>A new certificate authority, trusted by nobody.</summary>
+        public static X509Certificate2 CreateAuthority(string name)
         {
             using RSA key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=Telvovio Mail Test CA " + Guid.NewGuid().ToString("N"), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var request = new CertificateRequest(name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-            X509Certificate2 authority = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        }
+
+        private static X509Certificate2 CreateTrustedAuthority()
+        {
+            X509Certificate2 authority = CreateAuthority("CN=Telvovio Mail Test CA " + Guid.NewGuid().ToString("N"));
             var publicOnly = X509CertificateLoader.LoadCertificate(authority.RawData);
             using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {

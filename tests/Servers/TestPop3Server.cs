@@ -61,7 +61,7 @@ namespace Telvovio.Support.Mail.Tests
                         {
                             s.Write("+ ");
                             string token = Encoding.UTF8.GetString(Convert.FromBase64String(s.ReadCommand()));
-                            authorized = token == "user=" + User + "\x01auth=Bearer " + Token + "\x01\x01";
+                            authorized = token == "user=" + User + "\u0001auth=Bearer " + Token + "\u0001\u0001";
                         }
                         else
                             authorized = user == User && line.Substring(5) == Password;

@@ -78,7 +78,7 @@ namespace Telvovio.Support.Mail.Tests
                         else if (a[0] == "XOAUTH2")
                         {
                             if (a.Length < 2) s.Write("334 ");
-                            ok = UnB64(a.Length > 1 ? a[1] : s.ReadCommand()) == "user=" + User + "\x01auth=Bearer " + Token + "\x01\x01";
+                            ok = UnB64(a.Length > 1 ? a[1] : s.ReadCommand()) == "user=" + User + "\u0001auth=Bearer " + Token + "\u0001\u0001";
                         }
                         else
                             ok = false;
@@ -104,7 +104,7 @@ namespace Telvovio.Support.Mail.Tests
                         var data = new List<string>();
                         while ((line = s.ReadLine()) != ".")
                             data.Add(line.StartsWith(".") ? line.Substring(1) : line);
-                        lock (Mails) Mails.Add(new Mail(from, recipients.ToList(), string.Join("\r\n", data)));
+                        lock (Mails) Mails.Add(new Mail(from, recipients.ToList(), string.Concat(data.Select(l => l + "\r\n"))));
                         s.Write("250 queued as 42");
                         break;
                     case "QUIT":
