@@ -119,7 +119,8 @@ namespace Telvovio.Support.Mail
             // Decode mail to MailParts
             GMimeDecoder decoder = new GMimeDecoder(MailData);
             Logger.Trace("SendMimeMail 2.3");
-            var mPartsList = decoder?.MailParts?.Cast<GPart>().ToList();
+            // Nested parts travel inside the content of their container.
+            var mPartsList = decoder?.MailParts?.Cast<GPart>().Where(p => p.ParentPart < 0).ToList();
             Logger.Trace("SendMimeMail 2.4");
             // Get all attachments 
             var attachments = GAzureMessageBuilder.GetAttachments(mPartsList).ToArray();
@@ -157,7 +158,8 @@ namespace Telvovio.Support.Mail
 
             #region Wrape attachment into mail
             int i = 0;
-            foreach (var a in attachments.Where(p => p.AttachmentType != AzureAttachmentType.ItemAttachment))
+            // Only the parts that carry a MIME header (the Items) are wrapped; the files go as attachments.
+            foreach (var a in attachments.Where(p => p.AttachmentType == AzureAttachmentType.Item))
             {
                 Logger.Trace("SendMimeMail 2.9.{N}", i);
                 mimeContent.Append($"\n\r\n{mimeSeparator}\r"); // There'll be attachment
