@@ -21,6 +21,10 @@ namespace Telvovio.Support.Mail
             return new IPEndPoint(address, port);
         }
 
-        public static string PrepareProfile(string profile) => throw new NotImplementedException("issue 7");
+        /// <summary>A MAPI profile name without surrounding white space; no name gives an empty one.</summary>
+        public static string PrepareProfile(string profile)
+        {
+            return profile == null ? string.Empty : profile.Trim();
+        }
     }
 }
