@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text;
 using Telvovio.General;
-using Telvovio.General.ApplicationInterface;
 using Xunit;
 
 namespace Telvovio.Support.Mail.Tests
@@ -16,33 +15,11 @@ namespace Telvovio.Support.Mail.Tests
         private static GMailSenderConfig Config(string profile) =>
             new GMailSenderConfig(GMailSenderConfig.SenderTypeEnum.ExMapi) { MapiProfile = profile, Password = "secret" };
 
-        private static GMimeBuilder Mail(string from, string to, string subject, params string[] files)
-        {
-            var addresses = new GAddressList();
-            addresses.AddFromAddress("Odesílatel", TestMapiStore.Address(from));
-            addresses.AddToAddress("Příjemce", TestMapiStore.Address(to));
-            return GMimeBuildSupport.BuildMail(addresses, subject, "Tělo " + subject, "", files);
-        }
+        private static GMimeBuilder Mail(string from, string to, string subject, params string[] files) =>
+            SimpleMapiTests.Mail(from, to, null, subject, files);
 
         private static IGReceiver Inbox(string profile) =>
             GReceiveSupport.CreateReceiver(GReceiveSupport.ReceverTypeEnum.ExMapi, "", 0, "", "secret", profile, false, false);
-
-        private sealed class MailInfo : IGMailInfo
-        {
-            public Telvovio.General.GCommon.SendMailMethod Method => Telvovio.General.GCommon.SendMailMethod.ExMapi;
-            public string Server => "";
-            public int Port => 0;
-            public string Profile { get; set; }
-            public string Client => "";
-            public MailAddress From { get; set; }
-            public MailAddressCollection To { get; } = new MailAddressCollection();
-            public MailAddressCollection Cc { get; } = new MailAddressCollection();
-            public MailAddressCollection Bcc { get; } = new MailAddressCollection();
-            public string User => "";
-            public string Password => "secret";
-            public bool UseDialog => false;
-            public int MaxSize => 0;
-        }
 
         [Fact]
         public void ExMapi_SendsWithAttachmentsAndTheRecipientReadsSavesAndDeletes()
@@ -52,7 +29,7 @@ namespace Telvovio.Support.Mail.Tests
             string first = MimeBuildTests.TempFile("first.txt", "první"), second = MimeBuildTests.TempFile("second.txt", "druhá");
 
             GMailSender.SendMail(Mail(a, b, "Dvě přílohy", first, second), Config(a), null, Session);
-            var info = new MailInfo { Profile = a, From = new MailAddress(TestMapiStore.Address(a)) };
+            var info = new TestMailInfo { Method = Telvovio.General.GCommon.SendMailMethod.ExMapi, Profile = a, From = new MailAddress(TestMapiStore.Address(a)), Password = "secret" };
             info.To.Add(TestMapiStore.Address(b));
             using (IGSender sender = GMailSender.CreateClientSender(info, IntPtr.Zero, Session))
                 sender.SendMimeMail(Mail(a, b, "Klient"));

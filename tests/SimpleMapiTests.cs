@@ -14,7 +14,7 @@ namespace Telvovio.Support.Mail.Tests
         private static GMailSenderConfig Config(string profile) =>
             new GMailSenderConfig(GMailSenderConfig.SenderTypeEnum.SimpleMapi) { MapiProfile = profile, Password = "secret" };
 
-        private static GMimeBuilder Mail(string from, string to, string cc, string subject, params string[] files)
+        internal static GMimeBuilder Mail(string from, string to, string cc, string subject, params string[] files)
         {
             var addresses = new GAddressList();
             addresses.AddFromAddress("Odesílatel", TestMapiStore.Address(from));

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Mail;
 using Telvovio.General;
-using Telvovio.General.ApplicationInterface;
 using Xunit;
 
 namespace Telvovio.Support.Mail.Tests
@@ -30,23 +29,6 @@ namespace Telvovio.Support.Mail.Tests
                 Password = credentials ? server.Password : "",
             };
 
-        private sealed class MailInfo : IGMailInfo
-        {
-            public Telvovio.General.GCommon.SendMailMethod Method { get; set; }
-            public string Server { get; set; }
-            public int Port { get; set; }
-            public string Profile { get; set; }
-            public string Client { get; set; }
-            public MailAddress From { get; set; }
-            public MailAddressCollection To { get; } = new MailAddressCollection();
-            public MailAddressCollection Cc { get; } = new MailAddressCollection();
-            public MailAddressCollection Bcc { get; } = new MailAddressCollection();
-            public string User { get; set; }
-            public string Password { get; set; }
-            public bool UseDialog { get; set; }
-            public int MaxSize { get; set; }
-        }
-
         [Fact]
         public void SendMail_AuthenticatesAndDeliversToEveryRecipient()
         {
@@ -73,7 +55,7 @@ namespace Telvovio.Support.Mail.Tests
                 sender.FromAddress = "adam@example.cz";
                 sender.SendMimeMail(Mail());
             }
-            var info = new MailInfo { Method = Telvovio.General.GCommon.SendMailMethod.SMTP, Server = "localhost", Port = server.Port, From = new MailAddress("adam@example.cz"), User = server.User, Password = server.Password };
+            var info = new TestMailInfo { Method = Telvovio.General.GCommon.SendMailMethod.SMTP, Server = "localhost", Port = server.Port, From = new MailAddress("adam@example.cz"), User = server.User, Password = server.Password };
             info.To.Add("filip@example.cz");
             using (IGSender sender = GMailSender.CreateClientSender(info, IntPtr.Zero, Session))
                 sender.SendMimeMail(Mail());
