@@ -65,9 +65,8 @@ namespace Telvovio.Support.Mail
                 after = null;
                 return false;
             }
-            byte[] source = data;
-            before = Slice(source, 0, pos);
-            after = Slice(source, pos + separator.Length, source.Length);
+            before = Slice(data, 0, pos);
+            after = Slice(data, pos + separator.Length, data.Length);
             return true;
         }
 
