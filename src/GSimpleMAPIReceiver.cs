@@ -364,7 +364,7 @@ namespace Telvovio.Support.Mail
         private GSMAPIMessage GetMsgByPos(Int32 position)
 		{
             GSMAPIMessage mail = null;
-            if (position >= 0 && position < this.moSMAPIMessages.Count && this.moSMAPIMessages.ContainsKey(position))
+            if (position >= 0 && this.moSMAPIMessages.ContainsKey(position))
             {
                 mail = this.moSMAPIMessages[position];
             }

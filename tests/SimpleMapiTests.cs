@@ -66,9 +66,10 @@ namespace Telvovio.Support.Mail.Tests
                 Assert.Equal(1, inbox.Count);
                 inbox.MaxCount = 0;
                 inbox.Connect();
-                string second_id = inbox.MailHeaders(1).MessageID;
+                Assert.Equal("Dvě přílohy", inbox[0].MailHeaders.Subject);
                 Assert.True(inbox.Delete(0));
-                Assert.True(inbox.Delete(second_id));
+                Assert.Equal("Druhá", inbox[1].MailHeaders.Subject);
+                Assert.True(inbox.Delete(inbox.MailHeaders(1).MessageID));
                 inbox.Connect();
                 Assert.Equal(0, inbox.Count);
             }
