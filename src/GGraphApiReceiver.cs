@@ -29,7 +29,7 @@ namespace Telvovio.Support.Mail
         {
             for (int i = 0; i < Count; i++)
             {
-                if (MailHeaders(i).MessageID.Trim().ToUpper() == messageid.Trim().ToUpper())
+                if (MessageIds[i] != null && MailHeaders(i).MessageID.Trim().ToUpper() == messageid.Trim().ToUpper())
                     return i;
             }
             return -1;
@@ -66,6 +66,8 @@ namespace Telvovio.Support.Mail
         public override bool Delete(int index)
         {
             AzConnector.Outlook().DeleteMessage(Request(index));
+            // The position keeps its number; the lookup by message id no longer fetches it.
+            MessageIds[index] = null;
             return true;
         }
 

@@ -84,14 +84,15 @@ namespace Telvovio.Support.Mail.Tests
         [Fact]
         public void Receivers_ListReadAndDeleteTheMailbox()
         {
-            GMailSender.SendMail(Mail(), Config("adam@tenant.test"), null, Session);
-            GMailSender.SendMail(Mail(), Config("adam@tenant.test"), null, Session);
+            for (int i = 0; i < 3; i++)
+                GMailSender.SendMail(Mail(), Config("adam@tenant.test"), null, Session);
 
             using (IGReceiver inbox = Inbox())
             {
                 inbox.Connect();
-                Assert.Equal(2, inbox.Count);
-                string messageId = inbox.MailHeaders(1).MessageID;
+                Assert.Equal(3, inbox.Count);
+                string messageId = inbox.MailHeaders(2).MessageID;
+                Assert.True(inbox.Delete(0));
                 Assert.Equal(messageId, inbox[messageId].MailHeaders.MessageID);
                 Assert.True(inbox.Delete(messageId));
             }
