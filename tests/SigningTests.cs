@@ -126,12 +126,19 @@ namespace Telvovio.Support.Mail.Tests
         }
 
         [Fact]
-        public void Parameters_GiveTheSignatureAndTheValidatedCertificates()
+        public void DefaultHash_SignsWithTheMicalgDigestAndParametersGiveTheValidatedCertificates()
         {
             using var server = new TestSmtpServer();
             var config = new GMailSenderConfig(GMailSenderConfig.SenderTypeEnum.SMTP) { Server = "localhost", Port = server.Port };
-            GMailSender.SendMail(Mail(), config, new GMailSignatureConfig { DoSignMail = true, CertFingerPrint = signer.Thumbprint }, Session);
+            var undefinedHash = new GDnpParamsClass();
+            undefinedHash.AddParam(GPrm.C_SND_ADDSIGNATURE, "1");
+            undefinedHash.AddParam(GPrm.C_SND_CERT_TPRINT, signer.Thumbprint);
+            undefinedHash.AddParam(GPrm.C_SND_SGNHASH, "undefined");
+            GMailSender.SendMail(Mail(), config, new GMailSignatureConfig(undefinedHash), Session);
             GMailSender.SendMail(Mail(), config, new GMailSignatureConfig { DoSignMail = true, CertFingerPrint = untrusted.Thumbprint }, Session);
+
+            Assert.Contains("micalg=SHA1", server.Mails[0].Data);
+            Assert.Equal(GSecServiceCommon.HashAlgEnum.Sha1, Received(server, 0).MailSignature.HashAlgorithm);
 
             var dnp = new GDnpParamsClass();
             dnp.AddParam(GPrm.C_COM_DOVALIDATECERT, "1");

@@ -28,9 +28,9 @@ namespace Telvovio.Security.Service
         /// <summary>Initialises SecureBlackbox; SMTP clients are refused before this.</summary>
         public static void SbbInitialiseForMail() => SBSMTPClient.TElSMTPClient.Initialised = true;
 
-        private static readonly string[] DigestOids = { "2.16.840.1.101.3.4.2.1", "1.3.14.3.2.26", "2.16.840.1.101.3.4.2.1", "2.16.840.1.101.3.4.2.2", "2.16.840.1.101.3.4.2.3" };
+        private static readonly string[] DigestOids = { "1.3.14.3.2.26", "1.3.14.3.2.26", "2.16.840.1.101.3.4.2.1", "2.16.840.1.101.3.4.2.2", "2.16.840.1.101.3.4.2.3" };
 
-        /// <summary>The digest of the value (None gives SHA-256).</summary>
+        /// <summary>The digest of the value (None gives SHA-1, the micalg the library writes for it).</summary>
         internal static Oid DigestOid(int hashAlg) => new Oid(DigestOids[hashAlg >= 0 && hashAlg < DigestOids.Length ? hashAlg : 0]);
 
         internal static HashAlgEnum FromDigestOid(string oid)
