@@ -300,7 +300,7 @@ namespace Telvovio.Support.Mail
 				{
 					for (Int32 i = 0; i < this.mnCount; i++)
 					{
-						if (this.GetMsgByPos(i).MailEnvelope.id == messageId)
+						if (this.moSMAPIMessages.ContainsKey(i) && this.GetMsgByPos(i).MailEnvelope.id == messageId)
 						{
 							Index = i;
 							break;

@@ -68,7 +68,7 @@ namespace Telvovio.Support.Mail.Tests
                 inbox.Connect();
                 Assert.Equal("Dvě přílohy", inbox[0].MailHeaders.Subject);
                 Assert.True(inbox.Delete(0));
-                Assert.Equal("Druhá", inbox[1].MailHeaders.Subject);
+                Assert.Equal("Druhá", inbox[inbox.MailHeaders(1).MessageID].MailHeaders.Subject);
                 Assert.True(inbox.Delete(inbox.MailHeaders(1).MessageID));
                 inbox.Connect();
                 Assert.Equal(0, inbox.Count);
