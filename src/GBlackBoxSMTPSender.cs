@@ -39,10 +39,10 @@ namespace Telvovio.Support.Mail
         private static IGOAuthRuntime OAuthRuntime { get { return GComponentCatalog.Mediate<IGOAuthRuntime>(false); } }
         private static IGOAuthTokenProviderFactory TokenProviderFactory { get { return GComponentCatalog.Mediate<IGOAuthTokenProviderFactory>(false); } }
         /// <summary>
-        /// Comma-separated list of post-open steps, read on every access. The default logs in first
-        /// and then issues STARTTLS.
+        /// Comma-separated list of post-open steps, read on every access. The default issues STARTTLS
+        /// first and then logs in, so the credentials go over TLS.
         /// </summary>
-        private static string gin_gms_tlsstep { get { return SystemConfiguration.GetSystemParameter("gin_gms_tlsstep", "login,start_tls"); } }
+        private static string gin_gms_tlsstep { get { return SystemConfiguration.GetSystemParameter("gin_gms_tlsstep", "start_tls,login"); } }
 
         #region ***   construction   ***
 
@@ -156,7 +156,7 @@ namespace Telvovio.Support.Mail
         /// </summary>
         private void ExecuteLoginSteps()
         {
-            // gin_gms_tlsstep = login,start_tls
+            // gin_gms_tlsstep = start_tls,login
             foreach (string smtpStep in GetSmtpTlsLoginSteps())
             {
                 switch (smtpStep)

@@ -474,10 +474,8 @@ namespace Telvovio.Support.Mail
 
         public void DebugLn(string soutput)
         {
-            // Format "hh" is a 12-hour clock with no AM/PM marker, so 01:05 and 13:05 log the
-            // same.
             DateTime t = DateTime.Now;
-            string txt = "[Telvovio.Support.Mail.GPOP3Receiver][" + t.ToString("hh:mm:ss") + "-" + t.Millisecond.ToString() +
+            string txt = "[Telvovio.Support.Mail.GPOP3Receiver][" + t.ToString("HH:mm:ss") + "-" + t.Millisecond.ToString() +
                 "][ Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + soutput.Trim();
             LOG.Trace(txt);
         }

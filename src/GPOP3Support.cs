@@ -181,8 +181,8 @@ public class GPOP3Support : GAbstractReceiver
 	{
 		string instr = string.Empty;
 		string indata = string.Empty;
-		// This loop ends only on a line that is "." after trimming; a closed socket makes ReadLine
-		// return empty strings, so the loop never ends.
+		// This loop ends on a line that is "." after trimming; a closed socket makes ReadLine
+		// throw.
 		while (true)
 		{
 			instr = this.ReadLine(true, 0);
@@ -444,7 +444,7 @@ public class GPOP3Support : GAbstractReceiver
 		// The reply to the AUTH command is read and dropped without a check; only the reply to the
 		// token is checked.
 		result = this.ReadLine(true, 0);
-		this.SendStringLn(this.GetXOAuth2Token(this.User, accessToken), true);
+		this.SendStringLn(this.GetXOAuth2Token(this.User, accessToken), false);
 		result = this.ReadLine(true, 0);
 		this.ThrowExcIfNotOK(result, "XOAUTH2 failed");
 	}
@@ -497,12 +497,12 @@ public class GPOP3Support : GAbstractReceiver
 
 			var msgNum = tmpPOP3Item.MessageNum;
 
-			// The item is marked deleted before the server replies, so it stays marked even if
-			// DELE returns -ERR.
-			this.moPOP3Messages.GetItem(index).Deleted = true;
 			string instr = string.Empty;
 			this.SendStringLn("DELE " + msgNum.ToString(), true);
 			instr = this.ReadLine(true, 0);
+			// The item is marked deleted only when the server accepted DELE.
+			if (instr.StartsWith(C_POP3_OK))
+				this.moPOP3Messages.GetItem(index).Deleted = true;
 			return instr.StartsWith(C_POP3_OK);
 		}
 		return false;

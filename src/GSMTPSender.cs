@@ -97,6 +97,11 @@ namespace Telvovio.Support.Mail
       if (SocketConnected)
       {
         sReply = ReadLine(DoTrace, 0);
+        // A reply of several lines ends with the line that has a space after its code.
+        while (sReply.Length > 3 && sReply[3] == '-')
+        {
+          sReply = ReadLine(DoTrace, 0);
+        }
         try
         {
           ret = new Response(sReply, int.Parse(sReply.Substring(0, 3)));
@@ -153,7 +158,7 @@ namespace Telvovio.Support.Mail
         if (x.Length > 4)
         {
           x = x.Substring(4);
-          if (x.StartsWith(paramname + " "))
+          if (x == paramname || x.StartsWith(paramname + " "))
           {
             ret = true;
           }
@@ -368,6 +373,7 @@ namespace Telvovio.Support.Mail
     /// IGSender Send Message
     /// - Existing connection will be used if exists, new connection e created/destroyed if not
     /// To use single connection, use Connect/Disconnect method and inpro use of SendMimeMail.
+    /// - A failure drops the connection, so no later send goes on in a broken session.
     /// </summary>
     public void SendMimeMail(string mailData)
     {
@@ -379,10 +385,12 @@ namespace Telvovio.Support.Mail
       catch (SocketException e)
       {
         JournalError(e, e.ErrorCode);
+        Disconnect();
       }
       catch (Exception e)
       {
         JournalError(e, 0);
+        Disconnect();
         throw;
       }
     }
@@ -517,7 +525,8 @@ namespace Telvovio.Support.Mail
         Disconnect();
       }
 
-      ClientSocket = GSocketParent.CreateSocket(this.UseSMTPSSL, this.UseSMTPTLS);
+      // TLS alone starts plain and is upgraded by STARTTLS below.
+      ClientSocket = GSocketParent.CreateSocket(this.UseSMTPSSL, false);
       ClientSocket.Connect(this.ServerName, this.ServerPort);
 
       if (SocketConnected)
@@ -545,22 +554,28 @@ namespace Telvovio.Support.Mail
         if (l_canstarttls)
         {
           rrr = SendCommandGetNum("STARTTLS", true);
-          if (rrr != 250)
+          if (rrr != 220)
           {
             //Authorize error...PLASE note that Error text will be transported
             //to caller via MailError list
             throw new System.Exception("STARTTLS Error : " + rrr.ToString());
           }
+          // The session starts anew over TLS, so the capabilities are asked for again.
+          ClientSocket.StartTls();
+          ExtendedSMTP_EHLO_CanAutorise(out l_canauth, out l_canstarttls);
         }
         else if (UseSMTPTLS)
         {
           rrr = SendCommandGetNum("STARTTLS", true);
-          if (rrr != 250)
+          if (rrr != 220)
           {
             //Authorize error...PLASE note that Error text will be transported
             //to caller via MailError list
             throw new System.Exception("STARTTLS Error : " + rrr.ToString());
           }
+          // The session starts anew over TLS, so the capabilities are asked for again.
+          ClientSocket.StartTls();
+          ExtendedSMTP_EHLO_CanAutorise(out l_canauth, out l_canstarttls);
 
         }
 

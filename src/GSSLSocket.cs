@@ -21,7 +21,7 @@ namespace Telvovio.Support.Mail
         private TcpClient tcpclient;
         private SslStream sslstream;
         private StreamWriter sw;
-        private SecurityProtocolType m_oPuv;
+        private SecurityProtocolType? m_oPuv;
 
         public GSSLSocket(bool bUseSSL, bool bUseTLS)
             : base(bUseSSL, bUseTLS)
@@ -100,9 +100,12 @@ namespace Telvovio.Support.Mail
         protected override void DoDisconnect()
         {
             LOG.Debug("GPOP3SSLSocket.DoDisconnect()");
-            // The saved protocol is restored unconditionally. When this runs at the start of the
-            // first DoConnect, m_oPuv is still the default enum value.
-            GServicePointManager48.SecurityProtocol = m_oPuv;
+            // The protocol saved by DoConnect is restored once.
+            if (m_oPuv.HasValue)
+            {
+                GServicePointManager48.SecurityProtocol = m_oPuv.Value;
+                m_oPuv = null;
+            }
             if (IsConnected())
             {
                 if (sw != null)
@@ -130,8 +133,8 @@ namespace Telvovio.Support.Mail
         /// <summary>
         /// Reads one byte at a time up to LF, dropping every CR wherever it appears. A maxchars of
         /// 0 or less means no limit. With a limit, reading stops at maxchars bytes and the rest of
-        /// the line stays in the stream for the next read. End of stream returns whatever was
-        /// collected.
+        /// the line stays in the stream for the next read. End of stream closes the connection and
+        /// throws, as no more lines can come.
         /// </summary>
         protected override byte[] DoReadLineBytes(int maxchars)
         //no chars == set to 0 or -1
@@ -143,7 +146,8 @@ namespace Telvovio.Support.Mail
             {
                 if (sslstream.Read(inchr, 0, 1) == 0)
                 {
-                    break;
+                    DoDisconnect();
+                    throw new IOException("The server closed the connection");
                 }
                 if (inchr[0] == GGlobalConstants.C_CarriageReturn_CR)
                 {

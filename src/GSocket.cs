@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using Telvovio.General;
@@ -51,9 +52,7 @@ namespace Telvovio.Support.Mail
                 AvgRate = (data_rate + AvgRate) / 2;
             }
 
-            // The logged figure is the average divided by 1024 again and floored, so any average
-            // below 1024 MB/s is logged as 0.
-            LOG.Info("average transfer rate: {avg_rate}MB/s", Math.Floor(AvgRate / 1024));
+            LOG.Info("average transfer rate: {avg_rate}MB/s", Math.Floor(AvgRate));
         }
 
         public static GSocketParent CreateStandardSocket()
@@ -120,6 +119,12 @@ namespace Telvovio.Support.Mail
             DoSendData(data);
         }
 
+        /// <summary>Upgrades the open connection to TLS after the server accepted STARTTLS.</summary>
+        public void StartTls()
+        {
+            DoStartTls();
+        }
+
         public bool Connected => IsConnected();
 
         protected virtual bool DoConnect()
@@ -153,6 +158,10 @@ namespace Telvovio.Support.Mail
         protected virtual void DoSendData(byte[] data)
         {
         }
+
+        protected virtual void DoStartTls()
+        {
+        }
     }
 
     internal class GStandardSocket : GSocketParent
@@ -160,6 +169,9 @@ namespace Telvovio.Support.Mail
         private static readonly IGLogger LOG = GLogManager.CurrentClassLogger();
 
         private Socket ClientSocket;
+
+        /// <summary>Set by STARTTLS; from then on the data goes through it.</summary>
+        private SslStream TlsStream;
 
         public GStandardSocket() : base(false, false)
         {
@@ -231,6 +243,7 @@ namespace Telvovio.Support.Mail
             {
                 try
                 {
+                    TlsStream?.Dispose();
                     ClientSocket.Close();
                     ClientSocket.Dispose();
                 }
@@ -239,7 +252,39 @@ namespace Telvovio.Support.Mail
                     LOG.Debug("EXCEPTION : " + e.Message + "\r\n" + e.StackTrace);
                 }
             }
+            TlsStream = null;
             ClientSocket = null;
+        }
+
+        protected override void DoStartTls()
+        {
+            TlsStream = new SslStream(new NetworkStream(ClientSocket));
+            TlsStream.AuthenticateAsClient(msServer);
+        }
+
+        /// <summary>
+        /// Reads one byte; a connection closed by the server is closed here too and throws, as no
+        /// more lines can come.
+        /// </summary>
+        private void ReceiveByte(byte[] onebyte)
+        {
+            if ((TlsStream != null ? TlsStream.Read(onebyte, 0, 1) : ClientSocket.Receive(onebyte, 1, SocketFlags.None)) == 0)
+            {
+                DoDisconnect();
+                throw new IOException("The server closed the connection");
+            }
+        }
+
+        private void Send(byte[] data)
+        {
+            if (TlsStream != null)
+            {
+                TlsStream.Write(data, 0, data.Length);
+            }
+            else
+            {
+                ClientSocket.Send(data, 0, data.Length, SocketFlags.None);
+            }
         }
 
         protected override string DoReadLine(bool doTrace, int maxchars)
@@ -252,10 +297,8 @@ namespace Telvovio.Support.Mail
                 var onebyte = new byte[1];
                 do
                 {
-                    // Reads one byte per call. Receive's return value is not checked, so when the
-                    // peer closes the connection the buffer keeps its last byte and that byte is
-                    // handled again.
-                    ClientSocket.Receive(onebyte, 1, SocketFlags.None);
+                    // Reads one byte per call.
+                    ReceiveByte(onebyte);
 
                     // CR is dropped and LF ends the line, so both CRLF and bare LF endings work;
                     // the LF is not included in the result.
@@ -318,7 +361,7 @@ namespace Telvovio.Support.Mail
                     var onebyte = new byte[1];
                     do
                     {
-                        ClientSocket.Receive(onebyte, 1, SocketFlags.None);
+                        ReceiveByte(onebyte);
 
                         if (onebyte[0] == 13)
                         {
@@ -351,7 +394,7 @@ namespace Telvovio.Support.Mail
                 // ASCII encoding turns any non-ASCII character into '?'. The caller must add the
                 // CRLF line end itself.
                 var data = Encoding.ASCII.GetBytes(strtosend.ToCharArray());
-                ClientSocket.Send(data, data.Length, SocketFlags.None);
+                Send(data);
             }
             else
             {
@@ -367,7 +410,7 @@ namespace Telvovio.Support.Mail
             if (IsConnected())
             {
                 // Send's return value is not checked, so a partial send is not detected here.
-                ClientSocket.Send(data, 0, data.Length, SocketFlags.None);
+                Send(data);
             }
         }
     }

@@ -35,8 +35,6 @@ namespace Telvovio.Support.Mail
                 {   //pokusit se namapovat důvod chyby
                     ValidateCertificate(X509Certificate, logger);
                 }
-                //default certificate is valid.
-                Validity = TSBCertificateValidity.cvOk;
             };
         }
         /// <summary>

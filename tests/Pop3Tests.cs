@@ -135,6 +135,17 @@ namespace Telvovio.Support.Mail.Tests
                 Assert.Equal("ERROR : Reply after command PASS [-ERR [AUTH] Authentication failed.]", ex.Message);
             }
 
+            // A connection dropped in the middle of a reply ends the read instead of spinning on it.
+            foreach (string drop in new[] { "LIST", "RETR" })
+            {
+                using TestPop3Server dropping = Server(out _);
+                dropping.DropAt = drop;
+                using IGReceiver receiver = Receiver(dropping);
+                var read = System.Threading.Tasks.Task.Run(() => Record.Exception(() => { receiver.Connect(); _ = receiver[0]; }));
+                Assert.True(read.Wait(15000), drop);
+                Assert.IsType<IOException>(read.Result);
+            }
+
             server.Commands.Clear();
             foreach (var (name, user, pass) in new[] { ("", "u", "p"), ("localhost", " ", "p"), ("localhost", "u", "") })
             {

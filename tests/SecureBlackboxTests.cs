@@ -53,14 +53,14 @@ namespace Telvovio.Support.Mail.Tests
                 Assert.Equal(mime.GenerateContent(true), mail.Data);
                 Assert.Equal(new[] { "EHLO", "AUTH", "dXNlcg==", "c2VjcmV0", "MAIL", "RCPT", "RCPT", "RCPT", "DATA" }, Verbs(server));
             }
-            // A certificate from an authority that nobody trusts: SBBSupport logs the reasons and accepts it.
+            // A certificate from an authority that nobody trusts: SBBSupport logs the reasons and it is refused.
             var untrusted = TestCertificates.Issue("CN=localhost", null, true, TestCertificates.CreateAuthority("CN=Untrusted CA"));
             using (var server = new TestSmtpServer { ImplicitTls = untrusted })
             {
                 GMailSenderConfig config = Config(server);
                 config.UseSMTPSSL = true;
-                GMailSender.SendMail(Mail(), config, null, Session);
-                Assert.Single(server.Mails);
+                Assert.Throws<System.Security.Authentication.AuthenticationException>(() => GMailSender.SendMail(Mail(), config, null, Session));
+                Assert.Empty(server.Mails);
             }
         }
 
@@ -69,7 +69,7 @@ namespace Telvovio.Support.Mail.Tests
         {
             foreach (var (steps, expected) in new[]
             {
-                (null, new[] { "EHLO", "AUTH", "dXNlcg==", "c2VjcmV0", "STARTTLS", "EHLO", "MAIL" }),
+                (null, new[] { "EHLO", "STARTTLS", "EHLO", "AUTH", "dXNlcg==", "c2VjcmV0", "MAIL" }),
                 (" Start_TLS ,, LOGIN,unknown", new[] { "EHLO", "STARTTLS", "EHLO", "AUTH", "dXNlcg==", "c2VjcmV0", "MAIL" }),
                 ("none,login", new[] { "EHLO", "MAIL" }),
             })

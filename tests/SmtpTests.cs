@@ -104,6 +104,22 @@ namespace Telvovio.Support.Mail.Tests
         }
 
         [Fact]
+        public void SendMail_UpgradesWithStartTlsAfterAGreetingOfSeveralLines()
+        {
+            foreach (bool tls in new[] { false, true })
+            {
+                using var server = new TestSmtpServer { StartTlsCertificate = TestCertificates.Server, MultiLineGreeting = true };
+                GMailSenderConfig config = Config(server);
+                config.UseSMTPTLS = tls;
+
+                GMailSender.SendMail(Mail(), config, null, Session);
+
+                Assert.Equal(new[] { "EHLO", "STARTTLS", "EHLO", "AUTH LOGIN" }, server.Commands.Take(4));
+                Assert.Single(server.Mails);
+            }
+        }
+
+        [Fact]
         public void SendMail_RefusesLargeMailsAndRefusedRecipients()
         {
             using var server = new TestSmtpServer();
@@ -116,6 +132,14 @@ namespace Telvovio.Support.Mail.Tests
             var ex = Assert.Throws<GException>(() => GMailSender.SendMail(Mail(), Config(server), null, Session));
             Assert.Contains("<cyril@example.cz>", ex.Message);
             Assert.Empty(server.Mails);
+
+            // The failed transaction drops its connection, so the next send starts a new session.
+            using IGSender sender = GMailSender.CreateClientSender(Config(server), c => { c.FromAddress = "a@example.cz"; c.ToAddress = new[] { "cyril@example.cz" }; }, Session);
+            Assert.Throws<GException>(() => sender.SendMimeMail("Subject: a\r\n\r\na"));
+            server.RefusedRecipients.Clear();
+            server.Commands.Clear();
+            sender.SendMimeMail("Subject: b\r\n\r\nb");
+            Assert.Contains("EHLO", server.Commands);
         }
 
         [Fact]

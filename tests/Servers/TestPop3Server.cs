@@ -23,6 +23,9 @@ namespace Telvovio.Support.Mail.Tests
         /// <summary>LIST is answered with a bare "+OK" (no count).</summary>
         public bool ListWithoutCount { get; set; }
 
+        /// <summary>The command after whose first reply line the server drops the connection.</summary>
+        public string DropAt { get; set; }
+
         /// <summary>Message numbers whose UIDL command fails.</summary>
         public HashSet<int> FailingUidl { get; } = new HashSet<int>();
 
@@ -73,6 +76,10 @@ namespace Telvovio.Support.Mail.Tests
                         lock (Mailbox) box = Mailbox.ToList();
                         s.Write("+OK Logged in.");
                         break;
+                    case "LIST" when verb == DropAt:
+                    case "RETR" when verb == DropAt:
+                        s.Write("+OK");
+                        return;
                     case "LIST":
                         s.Write(ListWithoutCount ? "+OK" : "+OK " + (box.Count - deleted.Count) + " messages:");
                         for (int i = 1; i <= box.Count; i++)

@@ -24,6 +24,7 @@ namespace Telvovio.Support.Mail.Tests
         public string Password { get; set; } = "secret";
         public string Token { get; set; } = "token-1";
         public System.Security.Cryptography.X509Certificates.X509Certificate2 StartTlsCertificate { get; set; }
+        public bool MultiLineGreeting { get; set; }
 
         private bool Authenticate(string user, string password) => user == User && password == Password;
 
@@ -32,6 +33,8 @@ namespace Telvovio.Support.Mail.Tests
 
         protected override void Serve(Session s)
         {
+            if (MultiLineGreeting)
+                s.Write("220-localhost welcome");
             s.Write("220 localhost ESMTP test");
             string from = null;
             var recipients = new List<string>();
