@@ -31,7 +31,7 @@ namespace Telvovio.Support.Mail
                     EmailAddress = new AzureEmailAddress
                     {
                         Address = toMailAddress.Address,
-                        Name = toMailAddress.User
+                        Name = toMailAddress.DisplayName
                     }
                 });
             }

@@ -415,6 +415,9 @@ namespace Telvovio.Support.Mail {
                 }
 
                 moMailItem = moReceiver[index];
+                // The inbox may hold fewer messages than Count after a delete.
+                if (moMailItem == null)
+                    throw new GException(24200034, 24200034);
             } catch (Exception ex) {
                 LogWrite("      - EXCEPTION [ " + ex.Message + "]");
                 LogWrite("                  [ " + ex.StackTrace + "]");
@@ -449,6 +452,8 @@ namespace Telvovio.Support.Mail {
             } catch (Exception ex) {
                 LogWrite("      - EXCEPTION [ " + ex.Message + "]");
                 LogWrite("                  [ " + ex.StackTrace + "]");
+                // A session whose receiving failed is closed, so a later Connect starts anew.
+                Disconnect();
                 throw ex;
             }
         }
@@ -515,6 +520,7 @@ namespace Telvovio.Support.Mail {
                     foreach (GMS02MailItem item in moReceiver) {
                         if (item.MessageID.Trim() == messageid.Trim()) {
                             item.Delete();
+                            item.Dispose();
                             Deleted = true;
                             break;
                         }

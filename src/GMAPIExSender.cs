@@ -54,21 +54,23 @@ namespace Telvovio.Support.Mail
             if (!GCommon.IsMailLenOK(MaxMailLength, builder))
                 throw new Telvovio.General.GException(24201021);
 
-            // A session opened here is closed here. A session opened earlier by the caller through
-            // Connect is left open. If sending throws, a session opened here is not disconnected.
+            // A session opened here is closed here, also when sending throws. A session opened
+            // earlier by the caller through Connect is left open.
             bool SessionConnected = false;
             if (moSession == null) {
                 SessionConnected = true;
                 Connect();
             }
 
-            if (builder.IsSigned)                           // Cripted mail
-                SendSignedMail(builder);
-            else                                            // Common mail
-                SendMail(builder);
-
-            if (SessionConnected == true)
-                Disconnect();
+            try {
+                if (builder.IsSigned)                       // Cripted mail
+                    SendSignedMail(builder);
+                else                                        // Common mail
+                    SendMail(builder);
+            } finally {
+                if (SessionConnected == true)
+                    Disconnect();
+            }
         }
 
         /// <summary>
@@ -116,9 +118,12 @@ namespace Telvovio.Support.Mail
             string BccNames = GenerateAdrSet(BCcNamess);
             GPart mp = builder.MimePartSet[0];
             string FilePath = DataToTempFile(mp.Data, ".p7m");
-            moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
-                builder.MailHeaders.Subject, "", "IPM.NOTE.SMIME", new String[] { FilePath });
-            GCommon.DeleteTempFile(FilePath);
+            try {
+                moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
+                    builder.MailHeaders.Subject, "", "IPM.NOTE.SMIME", new String[] { FilePath });
+            } finally {
+                GCommon.DeleteTempFile(FilePath);
+            }
         }
 
         private void SendMail(GMimeBuilder builder) {
@@ -135,11 +140,14 @@ namespace Telvovio.Support.Mail
             string[] _strFileNames = null;
             string pcMessage = "";
             // Fills pcMessage with the body text and returns the attachment paths. Files listed in
-            // aTemporaryFiles are removed only after a successful send.
+            // aTemporaryFiles are removed after the send, whether it succeeds or not.
             _strFileNames = GCommon.PrepareAttacheAndBodyForMAPI(builder, ref pcMessage, ref aFileNames, ref aTemporaryFiles);
-            moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
-                (builder.MailHeaders.Subject), pcMessage, "IPM.Note", _strFileNames);
-            GCommon.DeleteTemporaryFiles(aTemporaryFiles);
+            try {
+                moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
+                    (builder.MailHeaders.Subject), pcMessage, "IPM.Note", _strFileNames);
+            } finally {
+                GCommon.DeleteTemporaryFiles(aTemporaryFiles);
+            }
         }
 
         /// <summary>

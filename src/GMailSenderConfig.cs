@@ -130,9 +130,7 @@ public sealed class GMailSenderConfig
 		// A missing C_COM_PORT gives 0 here, replacing the default of 25.
 		Port = GDnpParamsClass.GetParameterInt("C_COM_PORT", 0);
 		this.UseDialog = GDnpParamsClass.GetParameter("C_COM_USEDIALOG", "0") == "1";
-		// SaveToSndFolder is read from C_COM_USEDIALOG, the same key as UseDialog, so the two
-		// always get the same value.
-		this.SaveToSndFolder = GDnpParamsClass.GetParameter("C_COM_USEDIALOG", "0") == "1";
+		this.SaveToSndFolder = GDnpParamsClass.GetParameter("C_COM_SAVETOSNTFLDR", "0") == "1";
 		this.MaxSize = GDnpParamsClass.GetParameterInt("C_COM_MAXLEN", 0);
 		Client = GDnpParamsClass.GetParameter("C_COM_CLIENTNAME", "");
 		// Flags count as on only when the value is exactly "1"; values such as "true" give false.
@@ -190,14 +188,14 @@ public sealed class GMailSenderConfig
 
 	public string GetDebugString()
 	{
-		// The output holds the password in plain text and lists IxsOap twice.
+		// The output gives only the password's length and lists IxsOap twice.
 		return "SenderType = "
 		+ this.SenderType.ToString() + @"
 Server = " + (this.Server ?? "<NULL>") + @"
 IxsOap = " + (this.IxsOap ?? "<NULL>") + @"
 MapiProfile = " + (this.MapiProfile ?? "<NULL>") + @"
 User = " + (this.User ?? "<NULL>") + @"
-Password = " + (this.Password ?? "<NULL>") + @"
+Password = " + (this.Password == null ? "<NULL>" : "len:" + this.Password.Length) + @"
 Port = " + this.Port.ToString() + @"
 UseDialog = " + this.UseDialog.ToString() + @"
 SaveToSndFolder = " + this.SaveToSndFolder.ToString() + @"

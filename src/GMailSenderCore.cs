@@ -219,7 +219,7 @@ namespace Telvovio.Support.Mail
          }
 
          //odesilatel podle konfigurace
-         IGSender sender = CreateSender(sendCfg, mime, sessionInfo);
+         using IGSender sender = CreateSender(sendCfg, mime, sessionInfo);
 
          //bude se podepisovat zprava?
          if (signCfg != null && signCfg.DoSignMail)
@@ -234,13 +234,15 @@ namespace Telvovio.Support.Mail
                case GMailSenderConfig.SenderTypeEnum.SMTP:
                case GMailSenderConfig.SenderTypeEnum.SecureBlackBoxSMTP:
                case GMailSenderConfig.SenderTypeEnum.Microsoft_GraphApi:
+               case GMailSenderConfig.SenderTypeEnum.XOAuth_Microsoft_Device:
+               case GMailSenderConfig.SenderTypeEnum.XOAuth_Microsoft_Default:
+               case GMailSenderConfig.SenderTypeEnum.XOAuth_Microsoft_ClientCredentials:
                   SignedMime = CreateSmtpSignedMail(mime, signCfg);
                   break;
                case GMailSenderConfig.SenderTypeEnum.ExMapi:
                   SignedMime = CreateMapiSignedMail(mime, signCfg);
                   break;
                case GMailSenderConfig.SenderTypeEnum.SimpleMapi:
-                  // This throws before the sender is disposed.
                   throw new NotSupportedException("Simple MAPI not suports signed messages.");
                default:
                   LOG.Error("Modul požaduje odeslání mailu přes nepodporovaný typ odesílatele: {SenderType}", sendCfg.SenderType);
@@ -277,10 +279,6 @@ namespace Telvovio.Support.Mail
                sender.SendMimeMail(mime);
             }
          }
-
-         // The sender is disposed only on normal completion. Any exception thrown above skips this
-         // line.
-         sender?.Dispose();
       }
 
       /// <summary>

@@ -102,7 +102,7 @@ namespace Telvovio.Support.Mail
         private const uint MAPI_GUARANTEE_FIFO = 0x100;
         private const uint MAPI_SUPPRESS_ATTACH = 0x800;
         private const uint MAPI_LONG_MSGID = 0x4000;
-        private const uint MAPI_ORIG = 0, MAPI_TO = 1, MAPI_CC = 2;
+        private const uint MAPI_ORIG = 0, MAPI_TO = 1, MAPI_CC = 2, MAPI_BCC = 3;
 
         [DllImport(Library, CharSet = CharSet.Ansi)]
         private static extern uint MAPILogon(IntPtr ui, string profile, string password, uint flags, uint reserved, out IntPtr session);
@@ -122,7 +122,8 @@ namespace Telvovio.Support.Mail
         public enum AdrTypeEnum
         {
             MapiTO,
-            MapiCC
+            MapiCC,
+            MapiBCC
         }
 
         private IntPtr session;
@@ -241,7 +242,7 @@ namespace Telvovio.Support.Mail
 
         public void AddRecip(string name, string address, AdrTypeEnum type)
         {
-            recipients.Add(new MapiRecipDesc { recipClass = type == AdrTypeEnum.MapiTO ? MAPI_TO : MAPI_CC, name = name, address = address });
+            recipients.Add(new MapiRecipDesc { recipClass = type == AdrTypeEnum.MapiTO ? MAPI_TO : type == AdrTypeEnum.MapiCC ? MAPI_CC : MAPI_BCC, name = name, address = address });
         }
 
         public void Attach(string fileName)

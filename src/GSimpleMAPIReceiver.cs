@@ -380,6 +380,7 @@ namespace Telvovio.Support.Mail
 
 		public void Dispose()
 		{
+			this.Disconnect();
 		}
 
 		#endregion

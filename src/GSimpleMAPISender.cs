@@ -135,8 +135,7 @@ namespace Telvovio.Support.Mail
 						FromName);
 					this.DefineAddress(ToAddress, ToNamess, GSimpleMAPIApi.AdrTypeEnum.MapiTO);
 					this.DefineAddress(CcAddress, CcNamess, GSimpleMAPIApi.AdrTypeEnum.MapiCC);
-					// BCC recipients are registered with the CC type.
-					this.DefineAddress(BCcAddress, BCcNamess, GSimpleMAPIApi.AdrTypeEnum.MapiCC);
+					this.DefineAddress(BCcAddress, BCcNamess, GSimpleMAPIApi.AdrTypeEnum.MapiBCC);
 					sAttachs = GCommon.PrepareAttacheAndBodyForMAPI(builder, ref body, ref oAlTmpFilesToDelete, ref oAlTmpCidAttachs);
 					if (sAttachs != null)
 					{

@@ -59,6 +59,15 @@ namespace Telvovio.Support.Mail.Tests
                 Assert.True(inbox.Delete(messageId));
             }
 
+            // Described by parameters, with a copy kept in the sent items.
+            var send = new GDnpParamsClass();
+            send.AddParam(GPrm.C_COM_MAIL_INTERFACE, "EXMAPI");
+            send.AddParam(GPrm.C_COM_PPROFILE, a);
+            send.AddParam(GPrm.C_COM_PASS, "secret");
+            send.AddParam(GPrm.C_COM_SAVETOSNTFLDR, "1");
+            GMailSender.SendMail(Mail(a, b, "Kopie"), new GMailSenderConfig(send), null, Session);
+            Assert.Single(Directory.GetFileSystemEntries(Path.Combine(TestMapiStore.Root, a, "sent")));
+
             var dnp = new GDnpParamsClass();
             dnp.AddParam(GPrm.C_COM_MAIL_INTERFACE, "3");
             dnp.AddParam(GPrm.C_COM_SERVER, b);
@@ -66,7 +75,7 @@ namespace Telvovio.Support.Mail.Tests
             using (IGReceiver inbox = GReceiverParams.CreateReceiver(dnp))
             {
                 inbox.Connect();
-                Assert.Equal(0, inbox.Count);
+                Assert.Equal(1, inbox.Count);
             }
         }
 

@@ -11,6 +11,7 @@ using Xunit;
 namespace Telvovio.Support.Mail.Tests
 {
     /// <summary>S/MIME with certificates made here, kept in the current user's My store while the tests run.</summary>
+    [Collection("Host services")]
     public class SigningTests : IDisposable
     {
         private static readonly IGSessionInfo Session = new GStandaloneSessionInfo();
@@ -73,6 +74,20 @@ namespace Telvovio.Support.Mail.Tests
             var forged = new GMimeDecoder(tampered);
             Assert.True(forged.MailSignature.IsSignedMail);
             Assert.False(forged.MailSignature.VerifyStatus);
+
+            // XOAuth SMTP signs as SMTP does.
+            var oauth = new GOAuthStandIn();
+            var system = new GSystemConfigurationStandIn();
+            GComponentCatalog.Register<IGSystemConfiguration>(system);
+            GComponentCatalog.Register<IGOAuthRuntime>(oauth);
+            GComponentCatalog.Register<IGOAuthTokenProviderFactory>(oauth);
+            using (var tlsServer = new TestSmtpServer { ImplicitTls = TestCertificates.Server, Token = oauth.Token("profile1") })
+            {
+                system.SetSystemParameter("gin_gms_xoauth_smtp_server", "localhost");
+                system.SetSystemParameter("gin_gms_xoauth_smtp_port", tlsServer.Port.ToString());
+                GMailSender.SendMail(Mail(), new GMailSenderConfig(GMailSenderConfig.SenderTypeEnum.XOAuth_Microsoft_Device, "profile1") { User = tlsServer.User }, byThumbprint, Session);
+                Assert.True(Received(tlsServer, 0).MailSignature.VerifyStatus);
+            }
 
             var missing = new GMailSignatureConfig { DoSignMail = true, CertFingerPrint = "00112233445566778899AABBCCDDEEFF00112233" };
             var ex = Assert.Throws<Exception>(() => GMailSender.SendMail(Mail(), config, missing, Session));

@@ -30,10 +30,12 @@ namespace Telvovio.Support.Mail.Tests
         public void SimpleMapi_SendsToAndCcAndTheRecipientReadsMarksAndDeletes()
         {
             using var store = new TestMapiStore();
-            string a = store.AddProfile("secret"), b = store.AddProfile("secret"), c = store.AddProfile("secret");
+            string a = store.AddProfile("secret"), b = store.AddProfile("secret"), c = store.AddProfile("secret"), d = store.AddProfile("secret");
             string first = MimeBuildTests.TempFile("first.txt", "první příloha"), second = MimeBuildTests.TempFile("second.bin", "second");
 
-            GMailSender.SendMail(Mail(a, b, c, "Dvě přílohy", first, second), Config(a), null, Session);
+            GMimeBuilder withBcc = Mail(a, b, c, "Dvě přílohy", first, second);
+            withBcc.MailHeaders.BCC.Add("Skrytá", TestMapiStore.Address(d));
+            GMailSender.SendMail(withBcc, Config(a), null, Session);
             GMailSender.SendMail(Mail(a, b, null, "Druhá"), Config(a), null, Session);
 
             using (GSimpleMAPIReceiver inbox = Receiver(b))
@@ -43,7 +45,7 @@ namespace Telvovio.Support.Mail.Tests
                 GMailHeaders headers = inbox.MailHeaders(0);
                 Assert.Equal(("Odesílatel", TestMapiStore.Address(a), "Dvě přílohy"), (headers.From.Name, headers.From.Address, headers.Subject));
                 Assert.Equal((TestMapiStore.Address(b), "Příjemce"), (headers.To[0].Address, headers.To[0].Name));
-                Assert.Equal(TestMapiStore.Address(c), headers.CC[0].Address);
+                Assert.Equal(TestMapiStore.Address(c), Assert.Single(headers.CC.ToMailAddressCollection()).Address);
                 GMimeDecoder mail = inbox[0];
                 Assert.Equal("Tělo Dvě přílohy", mail.MailParts[0].StringData);
                 Assert.Equal(new[] { "first.txt", "second.bin" }, new[] { mail.MailParts[1].PartName, mail.MailParts[2].PartName });
@@ -82,6 +84,11 @@ namespace Telvovio.Support.Mail.Tests
             {
                 copy.Connect();
                 Assert.Equal("Dvě přílohy", copy[0].MailHeaders.Subject);
+            }
+            using (GSimpleMAPIReceiver blind = Receiver(d))
+            {
+                blind.Connect();
+                Assert.Equal("Dvě přílohy", blind.MailHeaders(0).Subject);
             }
         }
 
