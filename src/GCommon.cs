@@ -98,6 +98,9 @@ namespace Telvovio.Support.Mail
                 case ContentTypeEnum.application_x_pkcs7_signature:
                     Result = "application/x-pkcs7-signature";
                     break;
+                case ContentTypeEnum.application_pkcs7_signature:
+                    Result = "application/pkcs7-signature";
+                    break;
                 case ContentTypeEnum.application_x_pkcs7_mime:
                     Result = "application/x-pkcs7-mime";
                     break;
@@ -140,6 +143,10 @@ namespace Telvovio.Support.Mail
             if (sCON == "TEXT/PLAIN")
             {
                 return ContentTypeEnum.text_plain;
+            }
+            if (sCON == "TEXT/HTML")
+            {
+                return ContentTypeEnum.text_html;
             }
             if (sCON == "APPLICATION/OCTET-STREAM")
             {
@@ -281,9 +288,11 @@ namespace Telvovio.Support.Mail
             {
                 posEnd = SearchEndOfPart(trimmedstr, posBegin + 2);
             }
+            // Plain text after an encoded word keeps the white space that separates them.
+            string leadingspace = src.Substring(0, src.Length - src.TrimStart().Length);
             if (posBegin == -1)
             {
-                firstpart = trimmedstr;
+                firstpart = leadingspace + trimmedstr;
                 nextparts = string.Empty;
                 return;
             }
@@ -301,7 +310,7 @@ namespace Telvovio.Support.Mail
             }
             if (posBegin > 0)
             {
-                firstpart = trimmedstr.Substring(0, posBegin);
+                firstpart = leadingspace + trimmedstr.Substring(0, posBegin);
                 nextparts = trimmedstr.Substring(posBegin);
             }
         }
@@ -548,9 +557,11 @@ namespace Telvovio.Support.Mail
                         {
                             string sign;
                             int shift = GetTimeShift(sDateTimeShift[5], out sign);
-                            if (sDateTimeShift[5] == "+0000")
+                            // A zone offset in minutes, or GMT, gives the instant; the time is
+                            // returned as local time.
+                            if (sign != "" || sDateTimeShift[5] == "GMT")
                             {
-                                return TimeZoneInfo.ConvertTimeFromUtc(parsedDate, TimeZoneInfo.Local);
+                                return TimeZoneInfo.ConvertTimeFromUtc(parsedDate.AddMinutes(-shift), TimeZoneInfo.Local);
                             }
                             return new DateTime(parsedDate.Ticks, DateTimeKind.Local);
                         }
@@ -870,9 +881,8 @@ namespace Telvovio.Support.Mail
             string Result = string.Empty;
             try
             {
-                RegistryKey reg;
                 string ext = (string)null;
-                reg = Registry.ClassesRoot.OpenSubKey("MIME\\Database\\Content Type\\" + contenttype);
+                using RegistryKey reg = Registry.ClassesRoot.OpenSubKey("MIME\\Database\\Content Type\\" + contenttype);
                 if (reg == null)
                 {
                     Result = defaultvalue;
@@ -900,7 +910,7 @@ namespace Telvovio.Support.Mail
         internal static string GetContenTypeFromRegistry(string extension)
         {
             string sExt = ((!extension.StartsWith(".")) ? ("." + extension.Trim()) : extension.Trim());
-            RegistryKey reg = Registry.ClassesRoot.OpenSubKey(sExt);
+            using RegistryKey reg = Registry.ClassesRoot.OpenSubKey(sExt);
             if (reg == null)
             {
                 return string.Empty;
@@ -989,7 +999,9 @@ namespace Telvovio.Support.Mail
             {
                 return null;
             }
-            return Path.Combine(Path.GetTempPath(), fileName);
+            // Each attachment gets a folder of its own, so attachments of the same name don't
+            // overwrite each other.
+            return Path.Combine(Directory.CreateTempSubdirectory().FullName, fileName);
         }
 
         internal static void DeleteTempFile(string Attache)
@@ -997,6 +1009,12 @@ namespace Telvovio.Support.Mail
             if (Attache != null && File.Exists(Attache))
             {
                 File.Delete(Attache);
+                // The folder of a named attachment goes with it.
+                string folder = Path.GetDirectoryName(Attache);
+                if (Path.GetDirectoryName(folder) == Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar) && !Directory.EnumerateFileSystemEntries(folder).Any())
+                {
+                    Directory.Delete(folder);
+                }
             }
         }
 

@@ -141,7 +141,7 @@ namespace Telvovio.Support.Mail
             {
                 htmlbody = "";
             }
-            if ((body.Length > 0) && (htmlbody.Length > 0))
+            if (htmlbody.Length > 0)
             {
                 GPart htmlpart = CreateHtmlMailPart(htmlbody, body);
                 if ((TextEncoding != null) && (TextEncoding.Trim().Length > 0))

@@ -479,8 +479,8 @@ namespace Telvovio.Support.Mail
         {
             string cc = "";
             string vl = "";
-            // Same plain split: a quoted filename holding ';' gets cut off.
-            string[] ccs = ContentDispositionValue.Split(";".ToCharArray());
+            // A ';' inside a quoted filename does not split it.
+            string[] ccs = SplitStr(ContentDispositionValue);
             if (ccs.Length > 0)
             {
                 ContentDisposition = GCommon.GetContentDispositionEnum(ccs[0]);
@@ -698,9 +698,7 @@ namespace Telvovio.Support.Mail
 
             moContentDisposition = source.ContentDisposition;
             msContentDispositionString = source.ContentDispositionString;
-            // The getter decodes the name while the field expects it encoded, and with no
-            // disposition the getter returns empty.
-            msContentDispositionAttachName = source.ContentDispositionAttachName;
+            msContentDispositionAttachName = source.msContentDispositionAttachName;
 
             msContentID = source.ContentID;
         }

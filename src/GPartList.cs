@@ -291,6 +291,8 @@ namespace Telvovio.Support.Mail
         /// </summary>
         public System.Collections.IEnumerator GetEnumerator()
         {
+            // Each enumeration starts from the first part.
+            Reset();
             return this;
         }
         #endregion

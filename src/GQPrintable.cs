@@ -160,8 +160,8 @@ namespace Telvovio.Support.Mail
             StringBuilder sbPlain = new StringBuilder();
             int i;
 
-            // Characters 0 to 126 are copied as they are; everything else, including DEL, is
-            // escaped.
+            // Characters 0 to 126 but '=' are copied as they are; '=', DEL and everything above
+            // are escaped.
             for (i = 0; i < 127; i++)
             {
                 sbPlain.Append(Convert.ToChar(i));
@@ -173,7 +173,7 @@ namespace Telvovio.Support.Mail
             {
                 int j = plainText.LastIndexOf(c);
                 
-                if (j > -1)
+                if (j > -1 && c != '=')
                 {
                     sbEncoded.Append(c);
                 }

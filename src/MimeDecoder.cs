@@ -57,14 +57,12 @@ namespace Telvovio.Support.Mail
             }
         }
         /// <summary>
-        /// The attachment check compares the raw name, not the normalized one, so only the exact
-        /// constant spelling queues an attachment; any other casing is stored as an ordinary
-        /// parameter.
+        /// The attachment check compares the normalized name, as every other parameter does.
         /// </summary>
         void AddParamLocal(string name, string value)
         {
             string realname = PrepareInParamName(name);
-            if (name == GPrm.C_SND_ATTACHEMENT)
+            if (realname == GPrm.C_SND_ATTACHEMENT)
             {
                 // Attachments go to a list, so repeated adds keep every file, while other names
                 // overwrite the earlier value.
@@ -109,7 +107,7 @@ namespace Telvovio.Support.Mail
         }
         /// <summary>
         /// Same join as the address version, over display names; empty names still add a separator,
-        /// so "" and "Bob" give ";Bob".
+        /// so "" and "Bob" give ";Bob", in line with the addresses.
         /// </summary>
         string ParseNames(GAddressList adrlist)
         {
@@ -118,7 +116,7 @@ namespace Telvovio.Support.Mail
             for (int x = 0; x < adrlist.Count; x++)
             {
                 GSingleAddress adr = adrlist[x];
-                if (retval.Length > 0)
+                if (x > 0)
                 {
                     retval = retval + sep;
                 }

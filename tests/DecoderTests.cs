@@ -118,7 +118,9 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Contains("boundary", decoder.HeadersSet.Get("Content-Type"));
 
             var parts = decoder.MailParts.Cast<GPart>().ToList();
+            Assert.Equal(parts, decoder.MailParts.Cast<GPart>());
             Assert.Equal(new[] { -1, -1, 1, 1 }, parts.Select(p => p.ParentPart));
+            Assert.Equal(GCommon.ContentTypeEnum.text_html, parts[2].PartHeaders.ContentType);
             Assert.Equal("Dobrý den,\r\ntoto je dlouhý řádek.", parts[0].StringData);
             Assert.Equal("<p>Dobrý den <img src=\"cid:dot@example.cz\"></p>", parts[2].StringData);
             Assert.True(parts[3].IsInline);
@@ -164,6 +166,14 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Equal("Only", headersOnly.MailHeaders.Subject);
             Assert.Equal(2, headersOnly.MailHeaders.To.Count);
             Assert.Equal(0, headersOnly.MailParts.Count);
+
+            string name = GCommon.EncodeString("příloha.txt", null);
+            var attachment = new GMimeDecoder("To: a@example.cz, Bob <b@example.cz>\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"" + name + "\"\r\n\r\ntext\r\n");
+            Assert.Equal("příloha.txt", attachment.MailParts[0].PartName);
+            Assert.Contains(name, attachment.MailParts[0].PartHeaders.GenerateContentDispositionString());
+            var dnp = new GDnpParamsClass();
+            dnp.ParseReceiveMail(attachment);
+            Assert.Equal(";Bob", Param(dnp, GPrm.C_REC_TO_NAMES));
 
             var headerless = new GMimeDecoder("Content-Type: multipart/mixed; boundary=b\r\n\r\n--b\r\n\r\nno headers here\r\n--b--\r\n");
             Assert.Equal("no headers here", headerless.MailParts[0].StringData);

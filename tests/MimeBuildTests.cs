@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Telvovio.General;
 using Xunit;
@@ -61,6 +62,11 @@ namespace Telvovio.Support.Mail.Tests
             Assert.StartsWith("attachment;", disposition);
             Assert.Equal("příloha.txt", GCommon.DecodeString(MimeText.Parameter(disposition, "filename"), false));
             Assert.Equal("attachment content", Encoding.ASCII.GetString(Convert.FromBase64String(attBody.Trim())));
+
+            var from = new GAddressList();
+            from.AddFromAddress("", "adam@example.cz");
+            var htmlOnly = new GMimeDecoder(GMimeBuildSupport.BuildMail(from, Subject, "", "<p>HTML</p>", (string[])null).GenerateContent(true));
+            Assert.Contains(htmlOnly.MailParts.Cast<GPart>(), p => p.StringData == "<p>HTML</p>");
         }
 
         [Fact]

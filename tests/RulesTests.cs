@@ -47,6 +47,7 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Equal("Příliš žluťoučký", GCommon.DecodeString("=?iso-8859-2?Q?P=F8=EDli=B9_=BElu=BBou=E8k=FD?=", true));
             Assert.Equal("kůň běží", GCommon.DecodeString(B64("kůň") + "\r\n " + B64(" běží"), true));
             Assert.Equal("Re: kůň", GCommon.DecodeString("Re: " + B64("kůň"), true));
+            Assert.Equal("kůň a pes", GCommon.DecodeString(B64("kůň") + " a pes", true));
             Assert.Equal("plain text", GCommon.DecodeString("plain text", true));
 
             string encoded = GCommon.EncodeString("Žluťoučký", "iso-8859-2");
@@ -66,6 +67,7 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Equal("P??li?", GQPrintable.DecodeTostr("P=F8=EDli=B9", "no-such-charset", false));
 
             Assert.Equal("caf=e9 ok", GQPrintable.Encode("café ok", "="));
+            Assert.Equal("a=b", Encoding.ASCII.GetString(GQPrintable.DecodeToBuff(GQPrintable.Encode("a=b", "="), false)));
             Assert.Equal("caf%e9", GQPrintable.Encode("café", "%"));
         }
 
@@ -77,6 +79,7 @@ namespace Telvovio.Support.Mail.Tests
             var utc = new DateTime(2014, 8, 9, 18, 48, 21, DateTimeKind.Utc);
             Assert.Equal(utc, GCommon.GetDate("Sat, 09 Aug 2014 18:48:21"));
             Assert.Equal(utc.ToLocalTime(), GCommon.GetDate("Sat, 09 Aug 2014 18:48:21 +0000"));
+            Assert.Equal(utc.ToLocalTime(), GCommon.GetDate("Sat, 09 Aug 2014 20:48:21 +0200 (CEST)"));
             Assert.Equal(utc.AddMilliseconds(5), GCommon.GetDate("Sat, 09 aug 2014 18:48:21.5"));
 
             Assert.Equal(DateTime.MinValue, GCommon.GetDate(""));

@@ -76,6 +76,16 @@ namespace Telvovio.Support.Mail.Tests
                 Assert.Equal(0, inbox.Count);
             }
 
+            // Attachments of the same name keep their own contents.
+            GMimeBuilder sameNames = Mail(a, c, null, "Stejná jména");
+            foreach (string text in new[] { "jedna", "dvě" })
+            {
+                var part = new GPart(GCommon.PartType.attach, "same.txt");
+                part.AddData(Encoding.UTF8.GetBytes(text));
+                sameNames.AddPart(part);
+            }
+            GMailSender.SendMail(sameNames, Config(a), null, Session);
+
             var dnp = new GDnpParamsClass();
             dnp.AddParam(GPrm.C_COM_MAIL_INTERFACE, "2");
             dnp.AddParam(GPrm.C_COM_SERVER, c);
@@ -84,6 +94,13 @@ namespace Telvovio.Support.Mail.Tests
             {
                 copy.Connect();
                 Assert.Equal("Dvě přílohy", copy[0].MailHeaders.Subject);
+                GMimeDecoder received = copy[1];
+                Assert.Equal(new[] { "jedna", "dvě" }, new[] { 1, 2 }.Select(i =>
+                {
+                    string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+                    received.MailParts[i].SaveToFile(file);
+                    return File.ReadAllText(file);
+                }));
             }
             using (GSimpleMAPIReceiver blind = Receiver(d))
             {
