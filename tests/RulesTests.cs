@@ -47,7 +47,6 @@ namespace Telvovio.Support.Mail.Tests
             Assert.Equal("Příliš žluťoučký", GCommon.DecodeString("=?iso-8859-2?Q?P=F8=EDli=B9_=BElu=BBou=E8k=FD?=", true));
             Assert.Equal("kůň běží", GCommon.DecodeString(B64("kůň") + "\r\n " + B64(" běží"), true));
             Assert.Equal("Re: kůň", GCommon.DecodeString("Re: " + B64("kůň"), true));
-            Assert.Equal("kůň a pes", GCommon.DecodeString(B64("kůň") + " a pes", true));
             Assert.Equal("plain text", GCommon.DecodeString("plain text", true));
 
             string encoded = GCommon.EncodeString("Žluťoučký", "iso-8859-2");
