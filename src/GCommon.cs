@@ -452,7 +452,7 @@ namespace Telvovio.Support.Mail
 
         public static int GetMonth(string sName)
         {
-            int num = MONTHS.Select((string m) => m.ToUpper()).ToList().IndexOf(sName.ToUpper());
+            int num = MONTHS.Select(m => m.ToUpper()).ToList().IndexOf(sName.ToUpper());
             if (num <= -1)
             {
                 return 1;
@@ -505,7 +505,7 @@ namespace Telvovio.Support.Mail
                 {
                     iMin = 0;
                 }
-                result = ((!(firstcharts == "-")) ? (iHour * 60 + iMin) : ((iHour * 60 + iMin) * -1));
+                result = firstcharts == "-" ? -(iHour * 60 + iMin) : iHour * 60 + iMin;
             }
             else
             {
@@ -818,7 +818,7 @@ namespace Telvovio.Support.Mail
                     var parts = LineContent.ParseLine(inputstrs[i]);
                     if (parts.Single)
                     {
-                        content = string.Format("{0}{1}{2}{3}", (object)content.TrimEnd(), EOL, '\t', parts.Content);
+                        content = string.Format("{0}{1}{2}{3}", content.TrimEnd(), EOL, '\t', parts.Content);
                     }
                     else if (!headerDict.ContainsKey(parts.Name))
                     {
@@ -881,7 +881,7 @@ namespace Telvovio.Support.Mail
             string Result = string.Empty;
             try
             {
-                string ext = (string)null;
+                string ext = null;
                 using RegistryKey reg = Registry.ClassesRoot.OpenSubKey("MIME\\Database\\Content Type\\" + contenttype);
                 if (reg == null)
                 {
@@ -909,7 +909,7 @@ namespace Telvovio.Support.Mail
 
         internal static string GetContenTypeFromRegistry(string extension)
         {
-            string sExt = ((!extension.StartsWith(".")) ? ("." + extension.Trim()) : extension.Trim());
+            string sExt = extension.StartsWith(".") ? extension.Trim() : "." + extension.Trim();
             using RegistryKey reg = Registry.ClassesRoot.OpenSubKey(sExt);
             if (reg == null)
             {

@@ -119,7 +119,7 @@ namespace Telvovio.Support.Mail
             GPart mp = builder.MimePartSet[0];
             string FilePath = DataToTempFile(mp.Data, ".p7m");
             try {
-                moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
+                moSender.SendMail((SaveToSndFolder ? 1u : 0u), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
                     builder.MailHeaders.Subject, "", "IPM.NOTE.SMIME", new String[] { FilePath });
             } finally {
                 GCommon.DeleteTempFile(FilePath);
@@ -143,8 +143,8 @@ namespace Telvovio.Support.Mail
             // aTemporaryFiles are removed after the send, whether it succeeds or not.
             _strFileNames = GCommon.PrepareAttacheAndBodyForMAPI(builder, ref pcMessage, ref aFileNames, ref aTemporaryFiles);
             try {
-                moSender.SendMail((SaveToSndFolder ? (uint)1 : (uint)0), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
-                    (builder.MailHeaders.Subject), pcMessage, "IPM.Note", _strFileNames);
+                moSender.SendMail((SaveToSndFolder ? 1u : 0u), FromAddress, FromName, ToAdress, ToNames, CcAdress, CcNames, BccAdress, BccNames,
+                    builder.MailHeaders.Subject, pcMessage, "IPM.Note", _strFileNames);
             } finally {
                 GCommon.DeleteTemporaryFiles(aTemporaryFiles);
             }

@@ -333,8 +333,8 @@ public class GPOP3Support : GAbstractReceiver
 					// line adds nothing, so a later line is not preceded by CRLF either.
 					if (stream.Length > 0)
 					{
-						stream.WriteByte((byte)13);
-						stream.WriteByte((byte)10);
+						stream.WriteByte(GGlobalConstants.C_CarriageReturn_CR);
+						stream.WriteByte(GGlobalConstants.C_NewLine_LF);
 					}
 					if (curContentLine.Length > 0)
 						stream.Write(curContentLine, 0, curContentLine.Length);

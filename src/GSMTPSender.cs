@@ -431,7 +431,7 @@ namespace Telvovio.Support.Mail
         if (!sFrom.EndsWith(">")) sFrom = sFrom + ">";
       }
 
-      if ((SendCommandGetNum("MAIL FROM: " + sFrom, true) != 250))
+      if (SendCommandGetNum("MAIL FROM: " + sFrom, true) != 250)
       {
         throw new GException(24200011, 24200011, new object[] { sFrom, mnReturnNum });
       }
@@ -445,7 +445,7 @@ namespace Telvovio.Support.Mail
           if (!sRecp.EndsWith(">")) sRecp = sRecp + ">";
         }
 
-        if ((SendCommandGetNum("RCPT TO: " + sRecp, true) != 250))
+        if (SendCommandGetNum("RCPT TO: " + sRecp, true) != 250)
         {
           throw new GException(24200012, 24200012, new object[] { sRecp, mnReturnNum });
         }
@@ -463,7 +463,7 @@ namespace Telvovio.Support.Mail
             if (!sRecp.EndsWith(">")) sRecp = sRecp + ">";
           }
 
-          if ((SendCommandGetNum("RCPT TO: " + sRecp, true) != 250))
+          if (SendCommandGetNum("RCPT TO: " + sRecp, true) != 250)
           {
             throw new GException(24201023, 24201023, new object[] { sRecp, mnReturnNum });
           }
@@ -482,14 +482,14 @@ namespace Telvovio.Support.Mail
             if (!sRecp.EndsWith(">")) sRecp = sRecp + ">";
           }
 
-          if ((SendCommandGetNum("RCPT TO: " + sRecp, true) != 250))
+          if (SendCommandGetNum("RCPT TO: " + sRecp, true) != 250)
           {
             throw new GException(24201024, 24201024, new object[] { sRecp, mnReturnNum });
           }
         }
       }
 
-      if ((SendCommandGetNum("DATA", true) != 354))
+      if (SendCommandGetNum("DATA", true) != 354)
       {
         throw new GException(24200013, 24200013, new object[] { mnReturnNum });
       }
@@ -497,7 +497,7 @@ namespace Telvovio.Support.Mail
       // Dot-stuffing: a data line that starts with "." is sent with one more.
       SendString(mailData.Replace("\r\n.", "\r\n..") + "\r\n." + "\r\n", false);
       nResult = ReadReplay(true);
-      if ((nResult.Code != 250))
+      if (nResult.Code != 250)
       {
         throw new GException(24200015, 24200015, new object[] { nResult.Code });
       }

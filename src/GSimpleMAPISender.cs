@@ -144,7 +144,7 @@ namespace Telvovio.Support.Mail
 							this.GMAPI.Attach(sOneAttach);
 						}
 					}
-					this.GMAPI.Send(builder.MailHeaders.Subject, body, this.UseDialog == 0 ? false : true);
+					this.GMAPI.Send(builder.MailHeaders.Subject, body, this.UseDialog != 0);
 
 				}
 				catch (Exception ex)

@@ -302,11 +302,11 @@ namespace Telvovio.Support.Mail
 
                     // CR is dropped and LF ends the line, so both CRLF and bare LF endings work;
                     // the LF is not included in the result.
-                    if (onebyte[0] == 13)
+                    if (onebyte[0] == GGlobalConstants.C_CarriageReturn_CR)
                     {
                         ignoredChars++; // 0x0d, ignorovat
                     }
-                    else if (onebyte[0] == 10)
+                    else if (onebyte[0] == GGlobalConstants.C_NewLine_LF)
                     {
                         break;        // 0x0a, konec řádky
                     }
@@ -363,11 +363,11 @@ namespace Telvovio.Support.Mail
                     {
                         ReceiveByte(onebyte);
 
-                        if (onebyte[0] == 13)
+                        if (onebyte[0] == GGlobalConstants.C_CarriageReturn_CR)
                         {
                             continue; // 0x0d, ignorovat
                         }
-                        else if (onebyte[0] == 10)
+                        else if (onebyte[0] == GGlobalConstants.C_NewLine_LF)
                         {
                             break;        // 0x0a, konec řádky
                         }

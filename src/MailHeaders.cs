@@ -81,7 +81,7 @@ namespace Telvovio.Support.Mail
             // Matching ignores case and surrounding spaces on both sides; a null name throws here.
             // When several headers share a name, the first added wins, and an unknown name gives
             // an empty string, never null.
-            string hdr = Header.Trim().ToUpper().ToString();
+            string hdr = Header.Trim().ToUpper();
 
             for (int i = 0; i < Count; i++)
             {
