@@ -257,7 +257,7 @@ namespace Telvovio.Support.Mail
             return sTmp;
         }
 
-        public String GetStringForViewAdr(String sPrefix, String sSofix, String adrPrfix, String adrSofix)
+        public String GetStringForViewAdr(String sPrefix, String sSofix, String adrPrefix, String adrSofix)
         {
             String sTmp = "";
             for (Int32 i = 0; i < this.Count; i++)
@@ -266,7 +266,7 @@ namespace Telvovio.Support.Mail
                 {
                     sTmp += " ";
                 }
-                sTmp += this[i].GetStringForViewAdr("", ";", adrPrfix, adrSofix);
+                sTmp += this[i].GetStringForViewAdr("", ";", adrPrefix, adrSofix);
             }
             if (sTmp.Length > 0)
             {

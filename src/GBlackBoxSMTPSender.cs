@@ -199,8 +199,8 @@ namespace Telvovio.Support.Mail
         private TElSMTPClient ConnectOAuth()
         {
             var tokenProvider = TokenProviderFactory.CreateByProfile(OAuthService.MailSMTP, IxsOap);
-            OAuthTokenSecret prd = tokenProvider.NegotiateAccessToken();
-            Logger.Debug("Got valid access token: [{accessToken}]", prd);
+            OAuthTokenSecret accessToken = tokenProvider.NegotiateAccessToken();
+            Logger.Debug("Got valid access token: [{accessToken}]", accessToken);
 
             var serverAddressAndPort = GetServerAddressAndPort(OAuthRuntime.LoadProfile(IxsOap));
 
@@ -211,7 +211,7 @@ namespace Telvovio.Support.Mail
                 Port = serverAddressAndPort.Item2,
                 UseSSL = true,
                 Username = Cfg.User,
-                Password = prd.Secret,
+                Password = accessToken.Secret,
             };
             smtp.OnCertificateValidate += SBBSupport.SBB_OnCertificateValidate("XOAuth-HTTPClient.SMTP(SMTP)", Logger);
             smtp.Open();
@@ -227,7 +227,7 @@ namespace Telvovio.Support.Mail
                 Logger.Error(ex, "Cannot connect ");
                 // A rejected login invalidates the cached token, so the next attempt negotiates a
                 // fresh one instead of reusing the rejected one.
-                OAuthRuntime.TokenStorage.InvalidateToken(prd);
+                OAuthRuntime.TokenStorage.InvalidateToken(accessToken);
                 throw;
             }
 

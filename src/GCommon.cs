@@ -452,12 +452,12 @@ namespace Telvovio.Support.Mail
 
         public static int GetMonth(string sName)
         {
-            int num = MONTHS.Select(m => m.ToUpper()).ToList().IndexOf(sName.ToUpper());
-            if (num <= -1)
+            int index = MONTHS.Select(m => m.ToUpper()).ToList().IndexOf(sName.ToUpper());
+            if (index <= -1)
             {
                 return 1;
             }
-            return num + 1;
+            return index + 1;
         }
 
         public static void CutStr(string source, string separator, ref string sBeginStr, ref string sEndStr)
@@ -717,11 +717,11 @@ namespace Telvovio.Support.Mail
 
         public static bool SplitString(string sSource, string separator, ref string StrPre, ref string StrAfter)
         {
-            int num = sSource.IndexOf(separator);
-            if (num >= 0)
+            int pos = sSource.IndexOf(separator);
+            if (pos >= 0)
             {
-                StrPre = sSource.Substring(0, num);
-                StrAfter = sSource.Substring(num + separator.Length);
+                StrPre = sSource.Substring(0, pos);
+                StrAfter = sSource.Substring(pos + separator.Length);
                 return true;
             }
             StrPre = sSource;
@@ -731,10 +731,10 @@ namespace Telvovio.Support.Mail
 
         public static bool SplitStringBegin(string sSource, string separator, ref string StrPre)
         {
-            int num = sSource.IndexOf(separator);
-            if (num >= 0)
+            int pos = sSource.IndexOf(separator);
+            if (pos >= 0)
             {
-                StrPre = sSource.Substring(0, num);
+                StrPre = sSource.Substring(0, pos);
                 return true;
             }
             return false;
@@ -775,13 +775,13 @@ namespace Telvovio.Support.Mail
         private static void HeadersListFromDict(Dictionary<int, string> oAllHeadersD, ref GHeadersList HeadersList)
         {
             string sAllHeaders = "";
-            foreach (int num in oAllHeadersD.Keys)
+            foreach (int key in oAllHeadersD.Keys)
             {
                 if (sAllHeaders.Length > 0)
                 {
                     sAllHeaders += EOL;
                 }
-                sAllHeaders += oAllHeadersD[num];
+                sAllHeaders += oAllHeadersD[key];
             }
             HeadersListFromString(sAllHeaders, ref HeadersList);
         }

@@ -159,12 +159,12 @@ namespace Telvovio.Support.Mail
             #region Wrape attachment into mail
             int i = 0;
             // Only the parts that carry a MIME header (the Items) are wrapped; the files go as attachments.
-            foreach (var a in attachments.Where(p => p.AttachmentType == AzureAttachmentType.Item))
+            foreach (var attachment in attachments.Where(p => p.AttachmentType == AzureAttachmentType.Item))
             {
                 Logger.Trace("SendMimeMail 2.9.{N}", i);
                 mimeContent.Append($"\n\r\n{mimeSeparator}\r"); // There'll be attachment
-                mimeContent.Append($"\n{a.AdditionalData["MIMEHeader"]}");
-                mimeContent.Append($"\n\n{a.AdditionalData["MIMEContent"]}");
+                mimeContent.Append($"\n{attachment.AdditionalData["MIMEHeader"]}");
+                mimeContent.Append($"\n\n{attachment.AdditionalData["MIMEContent"]}");
                 i++;
             }
 

@@ -66,7 +66,7 @@ namespace Telvovio.Support.Mail
         /// <returns></returns>
         public static IGSender CreateClientSender(GMailSenderConfig config, Action<IGSenderConfig> configure, IGSessionInfo sessionInfo)
         {
-            return GMailSenderCore.CreateSender2(config, configure, sessionInfo);
+            return GMailSenderCore.CreateSender(config, configure, sessionInfo);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Telvovio.Support.Mail
       {
          // Builds the sender and copies From, To, CC and BCC from the MIME builder into it. Those
          // copies run after the generic settings, inside the configure callback.
-         return CreateSender2(config, senderConfig => ApplyMimeConfiguration(senderConfig, mimeBuilder), sessionInfo);
+         return CreateSender(config, senderConfig => ApplyMimeConfiguration(senderConfig, mimeBuilder), sessionInfo);
       }
 
       /// <summary>
@@ -78,7 +78,7 @@ namespace Telvovio.Support.Mail
       /// <param name="configure">konfigurace odesilatele specifickych zalezitosti</param>
       /// <param name="sessionInfo">informace o relaci</param>
       /// <returns>odesilatel mailu</returns>
-      internal static IGSender CreateSender2(GMailSenderConfig config, Action<IGSenderConfig> configure, IGSessionInfo sessionInfo)
+      internal static IGSender CreateSender(GMailSenderConfig config, Action<IGSenderConfig> configure, IGSessionInfo sessionInfo)
       {
          IGSender sender = CreateSenderInstance(config, sessionInfo);
 
@@ -431,7 +431,7 @@ namespace Telvovio.Support.Mail
       internal static IGSender CreateClientSender(IGMailInfo mailInfo, IntPtr handle, IGSessionInfo sessionInfo)
       {
          // Every call logs an error before building the sender.
-         GLogManager.CurrentClassLogger().Error("Volání nepodporovaného rozhraní pro mail");
+         LOG.Error("Volání nepodporovaného rozhraní pro mail");
 
          IGSender sender;
 

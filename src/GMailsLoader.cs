@@ -26,7 +26,6 @@ namespace Telvovio.Support.Mail
 
             int icnt = 0;
             string strData;
-            string strBody = string.Empty;
             string attaches = string.Empty;
             string mailid = string.Empty;
 
@@ -47,12 +46,12 @@ namespace Telvovio.Support.Mail
                     messheader.Date,                        //  Date
                     messheader.From.Name,                   //  FromName
                     messheader.From.Address,                //  FromAddress
-                    BuilNamesdList(messheader.To, ";"),     //  ToNames
-                    BuilAddresList(messheader.To, ";"),     // ToAddressss
-                    BuilNamesdList(messheader.CC, ";"),     // CcNames
-                    BuilAddresList(messheader.CC, ";"),     // CcAddresss
-                    BuilNamesdList(messheader.BCC, ";"),    // BccNames
-                    BuilAddresList(messheader.BCC, ";"),    // BccAddresss
+                    BuildNamesList(messheader.To, ";"),     //  ToNames
+                    BuildAddressList(messheader.To, ";"),     // ToAddressss
+                    BuildNamesList(messheader.CC, ";"),     // CcNames
+                    BuildAddressList(messheader.CC, ";"),     // CcAddresss
+                    BuildNamesList(messheader.BCC, ";"),    // BccNames
+                    BuildAddressList(messheader.BCC, ";"),    // BccAddresss
                     decoder.MailSignature.MailSignatureType == GMailSignature.MailSignatureTypeEnum.SignedMail,     // IsSignedMail
                     decoder.IsSinglepartMimeMail,           // IsSinglepartMimeMail
                     decoder.IsMultipartMimeMail,            // IsMultipartMimeMail
@@ -118,7 +117,7 @@ namespace Telvovio.Support.Mail
             return string.Empty;
         }
 
-        static string BuilNamesdList(GAddressList alist, string separator) {
+        static string BuildNamesList(GAddressList alist, string separator) {
             string tmp = string.Empty;
             for (int i = 0; i < alist.Count; i++) {
                 if (tmp.Length > 0) tmp += separator;
@@ -127,7 +126,7 @@ namespace Telvovio.Support.Mail
             return tmp;
         }
 
-        static string BuilAddresList(GAddressList alist, string separator) {
+        static string BuildAddressList(GAddressList alist, string separator) {
             string tmp = string.Empty;
             for (int i = 0; i < alist.Count; i++) {
                 if (tmp.Length > 0) tmp += separator;

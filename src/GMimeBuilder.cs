@@ -53,8 +53,8 @@ namespace Telvovio.Support.Mail
             { 
                 // For the enum, undefined falls back to SHA1; otherwise the enum name itself is
                 // used as the algorithm text.
-                var EmaiSHAlg = HashAlg == GHashAlgEnum.undefined ? "SHA1" : HashAlg.ToString();
-                moAllPartsHeaders.SetAsMultipartSigned(EmaiSHAlg);
+                var EmailSHAlg = HashAlg == GHashAlgEnum.undefined ? "SHA1" : HashAlg.ToString();
+                moAllPartsHeaders.SetAsMultipartSigned(EmailSHAlg);
             }
             else
             {

@@ -81,7 +81,7 @@ namespace Telvovio.Support.Mail
 
             string strheaders = GenerateParamsTable(Headers, "");
             string strattachms = GenerateParamsTable(Attaches, "");
-            string straecurity = GenerateParamsTable(Security, "");
+            string strsecurity = GenerateParamsTable(Security, "");
             // Only text parts get a horizontal-rule row between entries, because their values can
             // be long and would otherwise run together.
             string strbodys = GenerateParamsTable(Bodys, C_TABLE_ROWANDHR);
@@ -97,7 +97,7 @@ namespace Telvovio.Support.Mail
             HTMLOUT += strattachms;
 
             HTMLOUT += TableRowSectionDelimiter("Zabezpečení");
-            HTMLOUT += straecurity;
+            HTMLOUT += strsecurity;
 
             HTMLOUT += TableRowSectionDelimiter("Textové oddíly");
             HTMLOUT += strbodys;

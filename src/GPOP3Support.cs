@@ -58,23 +58,23 @@ public class GPOP3Support : GAbstractReceiver
 	{
 		if (InfoFromListCommand is not { } str) return;
 
-		var s = new GPOP3Item();
+		var item = new GPOP3Item();
 		// LIST lines read "<num> <size>"; the limit of 3 keeps any trailing text out of the size
 		// field.
-		string[] a = str.Split(new char[] { ' ' }, 3);
-		if (a.Length != 0)
+		string[] fields = str.Split(new char[] { ' ' }, 3);
+		if (fields.Length != 0)
 		{
 			// Convert.ToUInt16 throws on numbers above 65535 or on non-numeric text, and that
 			// exception leaves Connect.
-			s.MessageNum = Convert.ToUInt16(a[0]);
+			item.MessageNum = Convert.ToUInt16(fields[0]);
 		}
 
-		if (a.Length > 1)
+		if (fields.Length > 1)
 		{
-			s.Size = Convert.ToUInt32(a[1]);
+			item.Size = Convert.ToUInt32(fields[1]);
 		}
 
-		this.moPOP3Messages.Add(s);
+		this.moPOP3Messages.Add(item);
 	}
 
 	private bool SocketConnected { get { return this.ClientSocket is { Connected: true }; } }
@@ -137,9 +137,9 @@ public class GPOP3Support : GAbstractReceiver
 		// becomes ".abc".
 		if (line.Length > 1 && line[0] == '.' && line[1] == '.')
 		{
-			var l2 = new byte[line.Length - 1];
-			System.Array.Copy(line, 1, l2, 0, l2.Length);
-			line = l2;
+			var unstuffed = new byte[line.Length - 1];
+			System.Array.Copy(line, 1, unstuffed, 0, unstuffed.Length);
+			line = unstuffed;
 		}
 	}
 
@@ -221,7 +221,6 @@ public class GPOP3Support : GAbstractReceiver
 	{
 		GPOP3Item tmpPOP3Item = null;
 		string instr = string.Empty;
-		string tmpstr = string.Empty;
 		if (this.moPOP3Messages != null)
 		{
 			if (this.moPOP3Messages.Count > 0)
@@ -468,7 +467,6 @@ public class GPOP3Support : GAbstractReceiver
 		{
 			if (this.ClientSocket.Connected)
 			{
-				string instr = string.Empty;
 				this.SendStringLn("QUIT", true);
 				this.ReadLine(true, 0);
 

@@ -43,11 +43,11 @@ namespace Telvovio.Support.Mail
         /// Set headers as common attach
         /// </summary>
         /// <param name="SourceFileName">Source File name</param>
-        public void SetAsCommonAttach(string SourceFileName, string ContetnTypeName)
+        public void SetAsCommonAttach(string SourceFileName, string ContentTypeName)
         {
             // Going through the property also resets msContentString to match the enum.
             ContentType = GCommon.ContentTypeEnum.application_octet_stream;
-            msContentTypeName = ContetnTypeName;
+            msContentTypeName = ContentTypeName;
             msContentTypeCharset = "";
             msContentTypeProtocol = "";
             msContentTypeMicalg = "";

@@ -129,9 +129,9 @@ namespace Telvovio.Support.Mail
         /// A blank, "UNKNOWN" or unsupported codepage falls back to ASCII, where bytes above 127
         /// turn into '?'.
         /// </summary>
-        static public string DecodeTostr(string strtodefode, string CodePage, bool replaceLineToSpace)
+        static public string DecodeTostr(string strtodecode, string CodePage, bool replaceLineToSpace)
         {
-            byte[] outBuff = DecodeToBuff(strtodefode, replaceLineToSpace);
+            byte[] outBuff = DecodeToBuff(strtodecode, replaceLineToSpace);
             if (CodePage.Length == 0)
             {
                 return System.Text.Encoding.ASCII.GetString(outBuff);

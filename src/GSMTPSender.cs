@@ -12,7 +12,7 @@ namespace Telvovio.Support.Mail
   /// <summary> Send mail via smtp</summary>
   public sealed class GSMTPSender : GAbstractSender, IGSender, IGSenderConfig, IDisposable
   {
-    #region private max bus
+    #region private
 		#region private decl
 		private static readonly IGLogger LOG = GLogManager.CurrentClassLogger();
 
@@ -547,18 +547,18 @@ namespace Telvovio.Support.Mail
 
         //Now we need to check if the server wants list of ESMTP(XHELO) supported
         //services, or ordinary HELO handshake..
-        int rrr = -1;
+        int replyCode = -1;
         //4) eZMTP - find if can do eZMTP
         ExtendedSMTP_EHLO_CanAutorise(out l_canauth, out l_canstarttls);
 
         if (l_canstarttls)
         {
-          rrr = SendCommandGetNum("STARTTLS", true);
-          if (rrr != 220)
+          replyCode = SendCommandGetNum("STARTTLS", true);
+          if (replyCode != 220)
           {
             //Authorize error...PLASE note that Error text will be transported
             //to caller via MailError list
-            throw new System.Exception("STARTTLS Error : " + rrr.ToString());
+            throw new System.Exception("STARTTLS Error : " + replyCode.ToString());
           }
           // The session starts anew over TLS, so the capabilities are asked for again.
           ClientSocket.StartTls();
@@ -566,12 +566,12 @@ namespace Telvovio.Support.Mail
         }
         else if (UseSMTPTLS)
         {
-          rrr = SendCommandGetNum("STARTTLS", true);
-          if (rrr != 220)
+          replyCode = SendCommandGetNum("STARTTLS", true);
+          if (replyCode != 220)
           {
             //Authorize error...PLASE note that Error text will be transported
             //to caller via MailError list
-            throw new System.Exception("STARTTLS Error : " + rrr.ToString());
+            throw new System.Exception("STARTTLS Error : " + replyCode.ToString());
           }
           // The session starts anew over TLS, so the capabilities are asked for again.
           ClientSocket.StartTls();

@@ -21,7 +21,7 @@ namespace Telvovio.Support.Mail
         private TcpClient tcpclient;
         private SslStream sslstream;
         private StreamWriter sw;
-        private SecurityProtocolType? m_oPuv;
+        private SecurityProtocolType? m_oSavedProtocol;
 
         public GSSLSocket(bool bUseSSL, bool bUseTLS)
             : base(bUseSSL, bUseTLS)
@@ -33,7 +33,7 @@ namespace Telvovio.Support.Mail
             DoDisconnect();
             // The previous process-wide protocol setting is saved so that DoDisconnect can restore
             // it.
-            m_oPuv = GServicePointManager48.SecurityProtocol;
+            m_oSavedProtocol = GServicePointManager48.SecurityProtocol;
             if (mbUseTLS)
             {
                 GServicePointManager48.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -101,10 +101,10 @@ namespace Telvovio.Support.Mail
         {
             LOG.Debug("GPOP3SSLSocket.DoDisconnect()");
             // The protocol saved by DoConnect is restored once.
-            if (m_oPuv.HasValue)
+            if (m_oSavedProtocol.HasValue)
             {
-                GServicePointManager48.SecurityProtocol = m_oPuv.Value;
-                m_oPuv = null;
+                GServicePointManager48.SecurityProtocol = m_oSavedProtocol.Value;
+                m_oSavedProtocol = null;
             }
             if (IsConnected())
             {

@@ -1,11 +1,10 @@
 using System;
 using Telvovio.General;
-using GGMailSupportClass = Telvovio.Support.Mail.GMailSupportClass;
 
 namespace Telvovio.Support.Mail
 {
 	/// <summary>
-	/// Klientská tøída pro odeslání zprávy pres rozhranní SimpleMAPI
+	/// Klientská třída pro odeslání zprávy pres rozhranní SimpleMAPI
 	/// </summary>
 	sealed class GSimpleMAPISender : GAbstractSender, IGSender
     {
@@ -34,7 +33,7 @@ namespace Telvovio.Support.Mail
         /// </summary>
         public override String MailProfile
         {
-            set { base.MailProfile = GGMailSupportClass.PrepareProfile(value); }
+            set { base.MailProfile = GMailSupportClass.PrepareProfile(value); }
         }
 
         /// <summary>

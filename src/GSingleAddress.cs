@@ -146,10 +146,10 @@ namespace Telvovio.Support.Mail
         /// </summary>
         /// <param name="sPrefix">Destination prefix</param>
         /// <param name="sSofix">Destination sofix</param>
-        /// <param name="adrPrfix">E-Mail address prefix</param>
+        /// <param name="adrPrefix">E-Mail address prefix</param>
         /// <param name="adrSofix">E-Mail address sofix</param>
         /// <returns>Text for view</returns>
-        public string GetStringForViewAdr(string sPrefix, string sSofix, string adrPrfix, string adrSofix)
+        public string GetStringForViewAdr(string sPrefix, string sSofix, string adrPrefix, string adrSofix)
         {
             string retVal = "";
 
@@ -162,7 +162,7 @@ namespace Telvovio.Support.Mail
                 if (GCommon.IsNotNull(retVal))
                     retVal += " ";
 
-                retVal += adrPrfix + msAddress + adrSofix;
+                retVal += adrPrefix + msAddress + adrSofix;
             }
 
             if (GCommon.IsNotNull(retVal))

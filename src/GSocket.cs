@@ -37,7 +37,7 @@ namespace Telvovio.Support.Mail
             return new MemoryStream(Encoding.ASCII.GetBytes(data.ToCharArray()));
         }
 
-        protected void UdateProgress(long total, long n, DateTime ts)
+        protected void UpdateProgress(long total, long n, DateTime ts)
         {
             var tsn = new TimeSpan(DateTime.Now.Ticks - ts.Ticks);
 
