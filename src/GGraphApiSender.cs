@@ -156,7 +156,7 @@ namespace Telvovio.Support.Mail
                 Logger.Trace("SendMimeMail 2.8");
             }
 
-            #region Wrape attachment into mail
+            #region Wrap attachment into mail
             int i = 0;
             // Only the parts that carry a MIME header (the Items) are wrapped; the files go as attachments.
             foreach (var attachment in attachments.Where(p => p.AttachmentType == AzureAttachmentType.Item))
@@ -168,7 +168,7 @@ namespace Telvovio.Support.Mail
                 i++;
             }
 
-            #endregion Wrape attachment into mail
+            #endregion Wrap attachment into mail
 
             SendMimeMail(mimeContent.ToString(), attachments);
             Logger.Info("SendMimeMail 2.4 PART SENT ! (>{MessageSize} bytes)", OutlookAttachmentSize);

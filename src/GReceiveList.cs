@@ -33,7 +33,7 @@ namespace Telvovio.Support.Mail
             return null;
         }
 
-        #region Konstrucotry
+        #region Konstruktory
 
         private readonly List<GSingleReceive> AList = new List<GSingleReceive>();
 
