@@ -7,12 +7,12 @@ using System.Linq;
 using Telvovio.General;
 using Telvovio.Support.Mail;
 
-var a = args.Select(arg => arg.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
-string Arg(string name, string def = "") => a.TryGetValue(name, out string v) ? v : def;
+var arguments = args.Select(arg => arg.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
+string Arg(string name, string def = "") => arguments.TryGetValue(name, out string v) ? v : def;
 
 // The host's services that the library asks for.
 var systemConfiguration = new GSystemConfigurationStandIn();
-foreach (var p in a.Where(p => p.Key.StartsWith("sys.")))
+foreach (var p in arguments.Where(p => p.Key.StartsWith("sys.")))
     systemConfiguration.SetSystemParameter(p.Key.Substring(4), p.Value);
 GComponentCatalog.Register<IGSystemConfiguration>(systemConfiguration);
 GComponentCatalog.Register<IGExternalLogicJournalWriter>(new GJournalStandIn());
@@ -21,7 +21,7 @@ GComponentCatalog.Register<IGOAuthRuntime>(signIn);
 GComponentCatalog.Register<IGOAuthTokenProviderFactory>(signIn);
 var session = new GStandaloneSessionInfo();
 
-if (a.ContainsKey("to"))
+if (arguments.ContainsKey("to"))
 {
     var addresses = new GAddressList();
     addresses.AddFromAddress(Arg("fromname"), Arg("from"));
@@ -38,7 +38,7 @@ if (a.ContainsKey("to"))
         UseSMTPSSL = Arg("ssl") == "1",
         UseSMTPTLS = Arg("tls") == "1",
     };
-    if (a.ContainsKey("save"))
+    if (arguments.ContainsKey("save"))
     {
         var saveParams = new GDnpParamsClass();
         saveParams.AddParam(GPrm.C_SAV_SAVETOFOLE, "1");
@@ -54,7 +54,7 @@ if (a.ContainsKey("to"))
     }
 }
 
-if (a.ContainsKey("receiver"))
+if (arguments.ContainsKey("receiver"))
 {
     var type = Enum.Parse<GReceiveSupport.ReceverTypeEnum>(Arg("receiver"), true);
     using IGReceiver receiver = GReceiveSupport.CreateReceiver(type, Arg("rserver"), int.Parse(Arg("rport", "0")), Arg("ruser"), Arg("rpass"),
